@@ -1,0 +1,42 @@
+using System;
+using System.Threading;
+using CsvForge.Engine.Csv;
+
+namespace CsvForge.Engine.Recipes;
+
+public sealed class RunOptions
+{
+    public OperationLimits Limits { get; init; } = OperationLimits.Unlimited;
+    /// <summary>
+    /// The default memory budget is about 1.5 GB.
+    /// </summary>
+    public long MemoryBudgetBytes { get; init; } = 1_500_000_000L;
+    public IProgress<JobProgress>? Progress { get; init; }
+    /// <summary>
+    /// The default is CancellationToken.None.
+    /// </summary>
+    public CancellationToken Ct { get; init; }
+
+    /// <summary>
+    /// Where outputs land when the recipe names a bare filename. Null = just resolve the recipe's path.
+    /// </summary>
+    public string? OutputFolder { get; init; }
+
+    /// <summary>
+    /// Where the disk working files go (dedupe partitions, sort runs). Null = the system temp directory.
+    /// </summary>
+    public string? TempFolder { get; init; }
+    /// <summary>Test hook: use the disk-partition dedupe path even on small files.</summary>
+    public bool ForceExternalDedupe { get; init; }
+    /// <summary>Test hook: cap in-memory sort-run bytes so the external k-way merge path runs on small files.</summary>
+    public long? SortChunkBytes { get; init; }
+    /// <summary>
+    /// Test hook: <c>true</c> = use the thread-pool parallel phases, <c>false</c> = force the inline
+    /// sequential path. Leave null for production.
+    /// </summary>
+    public bool? Threaded { get; init; }
+    /// <summary>
+    /// Placed apart from the folder options above; it is read only by code outside this file.
+    /// </summary>
+    public string? OutputPath { get; init; }
+}
