@@ -15,4 +15,8 @@ public sealed record OperationLimits(long? MaxInputRows)
 public sealed class EditionLimitException : Exception
 {
     public long MaxRows { get; } // the input-row limit that stopped the run
+
+    public EditionLimitException(long maxRows, string file)
+        : base($"This edition handles up to {maxRows:N0} rows per operation, and \"{file}\" has more. Nothing was written.")
+        => MaxRows = maxRows;
 }

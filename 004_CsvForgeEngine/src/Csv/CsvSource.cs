@@ -135,7 +135,7 @@ public sealed class CsvSource : IDisposable
         };
 
         // Header detection with a reader positioned at the data.
-        using RowReader reader = new(OpenRead(ReadPath), d, dataStart, reverse: true);
+        using RowReader reader = new(OpenRead(ReadPath), d, dataStart, ownsStream: true);
         reader.SkipLines(skip);
         RowBuffer first = new();
         if (!reader.ReadRow(first))
@@ -220,7 +220,7 @@ public sealed class CsvSource : IDisposable
     /// <summary>Where to read from for a dialect that has no header row: the start of the first data row.</summary>
     private static long RowStartBeforeFirstRow(string path, CsvDialect d, long start, int skip)
     {
-        using RowReader r = new(OpenRead(path), d, start, reverse: true);
+        using RowReader r = new(OpenRead(path), d, start, ownsStream: true);
         r.SkipLines(skip);
         return r.Position;
     }
@@ -283,9 +283,9 @@ public sealed class CsvSource : IDisposable
                FileShare.ReadWrite | FileShare.Delete,
                bufferSize: 1, FileOptions.SequentialScan);
 
-    public RowReader OpenReader() => new(OpenRead(ReadPath), Dialect, DataStartOffset, reverse: true);
+    public RowReader OpenReader() => new(OpenRead(ReadPath), Dialect, DataStartOffset, ownsStream: true);
 
-    public RowReader OpenReaderAt(long offset) => new(OpenRead(ReadPath), Dialect, offset, reverse: true);
+    public RowReader OpenReaderAt(long offset) => new(OpenRead(ReadPath), Dialect, offset, ownsStream: true);
 
     /// <summary>Builds the full row index.</summary>
     public RowIndex BuildIndex(IProgress<JobProgress>? progress = null, CancellationToken ct = default)

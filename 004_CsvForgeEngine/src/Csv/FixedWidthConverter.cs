@@ -49,7 +49,7 @@ public static class FixedWidthConverter
             inFileToClean = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None,
                 1 << 20);
             rows = new RowWriter(inFileToClean,
-                new WriterOptions { Encoding = OutputEncoding.Utf8, Newline = "\r\n" }, leaveOpen: true);
+                new WriterOptions { Encoding = OutputEncoding.Utf8, Newline = "\r\n" }, ownsStream: true);
 
             // The output is always the tool's normal CSV: one header row of column
             // names, every value trimmed, UTF-8 out.

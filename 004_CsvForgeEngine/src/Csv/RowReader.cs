@@ -36,6 +36,8 @@ public sealed class RowReader : IDisposable
     public int LastFieldCount { get; private set; }
     public long Position => _bufOffset + _pos;
 
+    public const int DefaultFieldLimit = 64 * 1024 * 1024;
+
     public RowReader(Stream stream, CsvDialect dialect, long startOffset = 0, bool ownsStream = true, int bufferSize = 4 * 1024 * 1024)
     {
         _stream = stream;
@@ -114,9 +116,11 @@ public sealed class RowReader : IDisposable
         return true;
     }
 
+    public bool ReadRow() => ReadRow(null);
+
     /// <summary>Reads the next non-blank row into <paramref name="row"/>; with a null row the
     /// row is only counted.</summary>
-    public bool ReadRow(RowBuffer row)
+    public bool ReadRow(RowBuffer? row)
     {
         if (row == null)
             return SkipRow();

@@ -117,7 +117,7 @@ public static class Sniffer
             using RowReader r = new(
                 ms,
                 new CsvDialect { Delimiter = d, MaxFieldBytes = RowReader.DefaultFieldLimit, LoneCrIsNewline = !HasLf(sample, length) },
-                leadInBytes: 0, decodeSingleByte: false);
+                startOffset: 0);
 
             List<int> widths = [];
             try

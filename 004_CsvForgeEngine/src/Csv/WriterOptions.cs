@@ -19,5 +19,5 @@ public sealed record WriterOptions
     /// and otherwise a BOM is written only when the source had one.
     /// </summary>
     public static WriterOptions LikeSource(CsvDialect d) => new()
-    { Delimiter = d.Delimiter, Quote = d.Quote, Newline = d.Newline, Encoding = d.Encoding is SourceEncoding.Windows1252 ? OutputEncoding.Windows1252 : d.HasBom ? OutputEncoding.Utf8Bom : OutputEncoding.Utf8Lf };
+    { Delimiter = d.Delimiter, Quote = d.Quote, Newline = d.Newline, Encoding = d.Encoding is SourceEncoding.Windows1252 ? OutputEncoding.Windows1252 : d.HasBom ? OutputEncoding.Utf8Bom : OutputEncoding.Utf8 };
 }

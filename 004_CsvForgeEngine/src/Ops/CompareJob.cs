@@ -128,7 +128,7 @@ public static class CompareJob
                 hash.StartPartition(Math.Min(a.EstimateRows(), maxKeys));
 
             // The old file: key hash, whole-row hash, and its record number.
-            using (var feed = new RowFeed(a, null, false, options.Limits, "Reading the old file", options.Progress, options.Ct))
+            using (var feed = new RowFeed(new[] { a }, null, false, options.Limits, "Reading the old file", options.Progress, options.Ct))
             {
                 var buf = new RowBuffer();
                 long ord = 0;
@@ -151,7 +151,7 @@ public static class CompareJob
             }
 
             // The new file: compare each of its rows with what the old file has for the same key.
-            using (var feed = new RowFeed(b, null, false, options.Limits, "Reading the new file", options.Progress, options.Ct))
+            using (var feed = new RowFeed(new[] { b }, null, false, options.Limits, "Reading the new file", options.Progress, options.Ct))
             {
                 var buf = new RowBuffer();
                 long ord = 0;
@@ -281,7 +281,7 @@ public static class CompareJob
             long writeDone = 0;
 
             // The added and changed rows, from the new file.
-            using (var feed = new RowFeed(b, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct))
+            using (var feed = new RowFeed(new[] { b }, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct))
             {
                 long ord = 0;
                 while (feed.Next(sb))
@@ -331,7 +331,7 @@ public static class CompareJob
                 for (int j = 0; j < wB; j++) idx[j] = ColumnResolver.FindOrMinusOne(a.Header, b.Header[j]);
                 for (int k = 0; k < onlyA.Count; k++) idx[wB + k] = ColumnResolver.FindOrMinusOne(a.Header, onlyA[k]);
 
-                using var feed = new RowFeed(a, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct);
+                using var feed = new RowFeed(new[] { a }, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct);
                 long ord = 0;
                 while (feed.Next(sb))
                 {

@@ -207,7 +207,7 @@ public sealed class AutoParquetSink : IRowSink
                 ColumnKind.Date when !d.DateOrderMixed && d.DateOrder != DateOrder.Dmy && !d.DateOrderGuessed
                     => ParquetKind.Date,
                 ColumnKind.DateTime when !d.DateOrderMixed && d.DateOrder != DateOrder.Dmy && !d.DateOrderGuessed
-                    => ParquetKind.DateTime,
+                    => ParquetKind.Timestamp,
                 _ => ParquetKind.Text,
             };
             if ((d.Kind is ColumnKind.Date or ColumnKind.DateTime) && kinds[i] == ParquetKind.Text)

@@ -39,4 +39,16 @@ public static class TextMatch
             return f.Length >= v.Length && Ascii.EqualsIgnoreCase(f[(f.Length - v.Length)..], v);
         return Encoding.UTF8.GetString(f).EndsWith(vs, StringComparison.OrdinalIgnoreCase);
     }
+
+    public static bool Contains(System.ReadOnlySpan<byte> f, byte[] v, string vs, bool ignoreCase)
+    {
+        if (!ignoreCase) return f.IndexOf(v) >= 0;
+        if (Ascii.IsValid(f) && Ascii.IsValid(v))
+        {
+            for (int i = 0; i + v.Length <= f.Length; i++)
+                if (Ascii.EqualsIgnoreCase(f.Slice(i, v.Length), v)) return true;
+            return false;
+        }
+        return Encoding.UTF8.GetString(f).IndexOf(vs, StringComparison.OrdinalIgnoreCase) >= 0;
+    }
 }
