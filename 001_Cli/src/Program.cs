@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CsvForge.Cli;
 using CsvForge.Core.Config;
+using CsvForge.Core.Licensing;
 using CsvForge.Core.Logging;
 using Serilog;
 using Serilog.Configuration;
@@ -29,6 +30,8 @@ static async Task<int> MainAsync(string[] args)
 	catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
 	{
 	}
+	// Every command reads the plan from the licence, so it is loaded before any of them runs.
+	AppLicense.Initialize();
 	using CancellationTokenSource cts = new CancellationTokenSource();
 	Console.CancelKeyPress += delegate(object _, ConsoleCancelEventArgs e)
 	{

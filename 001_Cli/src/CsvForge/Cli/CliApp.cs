@@ -336,7 +336,7 @@ public static partial class CliApp
             var line = "  " + c.Name + ": " + c.KindText;
             // The date-order notes are checked in priority order: mixed, then guessed, then
             // day-first. A month-first column that was actually detected gets no note.
-            if (c.Kind is ColumnKind.Date or ColumnKind.DateNonIso)
+            if (c.Kind is ColumnKind.Date or ColumnKind.DateTime)
                 line += c.DateOrderMixed ? " (day-first and month-first mixed!)"
                     : c.DateOrderGuessed ? " (day or month first cannot be told; month first assumed)"
                     : c.DateOrder == DateOrder.Dmy ? " (day first)" : "";
@@ -396,7 +396,7 @@ public static partial class CliApp
     }
 
     /// Append one line per command to the run log (a command-line log is the same log the app writes).
-    internal static void WriteRunLog(string path, string recipe, IReadOnlyList<string> inputs, RunResult r,
+    internal static void WriteRunLog(string path, string recipe, IReadOnlyList<string> inputs, RunResult? r,
         string? failure, int code, TimeSpan elapsed)
         => Core.Config.RunLog.Write(path, Version, "run", recipe, inputs, r, failure, code, elapsed, null);
 
@@ -494,7 +494,7 @@ public static partial class CliApp
             foreach (var sh in XlsxReader.ListSheets(source.Path))
                 output.WriteLine($"  {sh.Number}. {sh.Name}{(sh.Hidden ? " (hidden)" : "")}");
         output.WriteLine("File:       " + source.Path);
-        if (source.Kind == SourceKind.Xlsx) output.WriteLine("Excel sheet: " + source.SheetName);
+        if (source.Kind == SourceKind.Excel) output.WriteLine("Excel sheet: " + source.SheetName);
         if (source.Kind == SourceKind.FixedWidth) output.WriteLine("Fixed-width: " + source.FixedWidthText);
         output.WriteLine($"Size:       {new FileInfo(source.Path).Length:N0} bytes");
         output.WriteLine($"Encoding:   {source.OriginalEncoding}{(source.Dialect.HasBom ? " (with byte order mark)" : "")}");

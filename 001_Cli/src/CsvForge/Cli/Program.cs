@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 
 namespace CsvForge.Cli;
 
@@ -37,7 +38,7 @@ internal sealed class Args
         "--quiet", "--trim", "--ignore-case", "--duplicates", "--count",
         "--source-column", "--strict", "--by-position", "--no-header",
         "--header", "--bom", "--no-bom", "--no-trim", "--xlsx", "--suggest",
-        "--sheets"
+        "--sheets", "--help"
     };
 
     /// <summary>Reads the arguments that follow the command word.</summary>
@@ -72,6 +73,33 @@ internal sealed class Args
             // value.
             _values[a] = args[++i];
         }
+    }
+
+    /// <summary>
+    /// Reads like the constructor without throwing: false, with <paramref name="pos"/> at the name
+    /// that lacks its value; on success <paramref name="pos"/> is the argument count.
+    /// </summary>
+    public static bool TryParse(string[] args, [NotNullWhen(true)] out Args? a, out int pos)
+    {
+        // The constructor's walk, only to find where it would throw.
+        for (pos = 0; pos < args.Length; pos++)
+        {
+            if (!args[pos].StartsWith("--", StringComparison.Ordinal) || Flags.Contains(args[pos]))
+            {
+                continue;
+            }
+
+            if (pos + 1 >= args.Length)
+            {
+                a = null;
+                return false;
+            }
+
+            pos++;
+        }
+
+        a = new Args(args);
+        return true;
     }
 
     /// <summary>True when a switch was given.</summary>
