@@ -27,7 +27,7 @@ internal static class Cp1252
             byte v = (byte)b;
             // Bytes that windows-1252 leaves undefined decode to whatever the code page provider
             // returns. This keeps the table complete for all 256 values.
-            map[b] = Encoding.UTF8.GetBytes(cp1252.GetString(new ReadOnlySpan<byte>(in v)));
+            map[b] = Encoding.UTF8.GetBytes(cp1252.GetString(new[] { v }));
         }
 
         return map;
