@@ -52,6 +52,37 @@ internal sealed class FilterDialog : System.Windows.Forms.Form
     private readonly System.Windows.Forms.FlowLayoutPanel _host;
     private readonly System.Windows.Forms.ComboBox _match;
 
+    public FilterDialog(string[] header, bool allowBrowseOnly)
+    {
+        _header = header;
+        Text = "Filter rows";
+        FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+        MaximizeBox = MinimizeBox = ShowInTaskbar = false;
+        StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+        AutoSize = true;
+        AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+        Padding = new System.Windows.Forms.Padding(12);
+        // The order of the two entries is what Any reads: index 1 is OR.
+        _match = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 360 };
+        _match.Items.AddRange(new object[] { "Rows that meet all of these conditions", "Rows that meet any of these conditions" });
+        _match.SelectedIndex = 0;
+        _host = new System.Windows.Forms.FlowLayoutPanel { FlowDirection = System.Windows.Forms.FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Width = 750, Height = 180 };
+        AddRow();
+        var add = new System.Windows.Forms.Button { Text = "Add a condition", AutoSize = true };
+        add.Click += OnAddRowClick;
+        var buttons = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, Padding = new System.Windows.Forms.Padding(0, 10, 0, 0) };
+        var show = new System.Windows.Forms.Button { Text = "Show the matching rows here", AutoSize = true, Visible = allowBrowseOnly };
+        show.Click += OnYesClick;
+        var save = new System.Windows.Forms.Button { Text = "Save them to a file...", AutoSize = true };
+        save.Click += OnOkClick;
+        var cancel = new System.Windows.Forms.Button { Text = "Cancel", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.Cancel };
+        buttons.Controls.AddRange(new System.Windows.Forms.Control[] { show, save, cancel });
+        var panel = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, FlowDirection = System.Windows.Forms.FlowDirection.TopDown, Dock = System.Windows.Forms.DockStyle.Fill };
+        panel.Controls.AddRange(new System.Windows.Forms.Control[] { _match, _host, add, buttons });
+        Controls.Add(panel);
+        CancelButton = cancel;
+    }
+
     private void AddRow()
     {
         var row = new CondRow
@@ -269,6 +300,63 @@ internal sealed class OpenOptionsDialog : System.Windows.Forms.Form
     private readonly List<string> _sheetNames;
     private readonly bool _excel;
 
+    public OpenOptionsDialog(CsvForge.Engine.Csv.OpenOptions current, string path)
+    {
+        Options = current;
+        Text = "Open " + System.IO.Path.GetFileName(path);
+        FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+        MaximizeBox = MinimizeBox = ShowInTaskbar = false;
+        StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+        AutoSize = true;
+        AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
+        Padding = new System.Windows.Forms.Padding(12);
+        // Each box's entries are in the order OnClosingStoreOptions maps its SelectedIndex.
+        _delim = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 220 };
+        _delim.Items.AddRange(new object[] { "Detect", "Comma ,", "Semicolon ;", "Tab", "Pipe |" });
+        _delim.SelectedIndex = current.Delimiter switch { (byte)',' => 1, (byte)';' => 2, (byte)'\t' => 3, (byte)'|' => 4, _ => 0 };
+        _enc = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 220 };
+        _enc.Items.AddRange(new object[] { "Detect", "UTF-8", "Windows-1252 (ANSI)", "UTF-16" });
+        _enc.SelectedIndex = current.Encoding switch { CsvForge.Engine.Csv.SourceEncoding.Utf8 => 1, CsvForge.Engine.Csv.SourceEncoding.Windows1252 => 2, null => 0, _ => 3 };
+        _header = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 220 };
+        _header.Items.AddRange(new object[] { "Detect", "Column names", "Data" });
+        _header.SelectedIndex = current.HasHeader switch { true => 1, false => 2, _ => 0 };
+        _skip = new System.Windows.Forms.NumericUpDown { Maximum = 1_000_000, Value = current.SkipLines, Width = 90 };
+        _fixed = new System.Windows.Forms.CheckBox { Text = "Columns of fixed width (no separator)", AutoSize = true, Checked = current.FixedWidth != null };
+        // "auto" shows as an empty layout, which OnClosingStoreOptions turns back into "auto".
+        _layout = new System.Windows.Forms.TextBox { Width = 360, Text = current.FixedWidth is null or "auto" ? "" : current.FixedWidth };
+        _guess = new System.Windows.Forms.Button { Text = "Guess the columns", AutoSize = true };
+        _excel = CsvForge.Engine.Xlsx.XlsxReader.LooksLikeXlsx(path);
+        // The empty name stands for the first sheet, which OnClosingStoreOptions stores as null.
+        _sheetNames = new List<string> { "" };
+        _sheet = new System.Windows.Forms.ComboBox { DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList, Width = 220 };
+        _sheet.Items.Add("The first sheet");
+        foreach (var sheet in _excel ? CsvForge.Engine.Xlsx.XlsxReader.ListSheets(path) : [])
+        {
+            _sheetNames.Add(sheet.Name);
+            _sheet.Items.Add(sheet.Hidden ? sheet.Name + " (hidden)" : sheet.Name);
+        }
+        _sheet.SelectedIndex = Math.Max(0, _sheetNames.IndexOf(current.Sheet ?? ""));
+        var table = new System.Windows.Forms.TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = System.Windows.Forms.DockStyle.Fill };
+        // A workbook has neither separator, encoding nor fixed-width layout; a text file has no sheets.
+        if (_excel) AddRow("Sheet", _sheet, table);
+        else { AddRow("Separator", _delim, table); AddRow("Encoding", _enc, table); }
+        AddRow("First row", _header, table);
+        AddRow("Lines to skip at the top", _skip, table);
+        if (!_excel) { AddRow("", _fixed, table); AddRow("Column layout", _layout, table); AddRow("", _guess, table); }
+        var ok = new System.Windows.Forms.Button { Text = "Open", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.OK };
+        var cancel = new System.Windows.Forms.Button { Text = "Cancel", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.Cancel };
+        var buttons = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true };
+        buttons.Controls.AddRange(new System.Windows.Forms.Control[] { ok, cancel });
+        AddRow("", buttons, table);
+        Controls.Add(table);
+        AcceptButton = ok;
+        CancelButton = cancel;
+        _fixed.CheckedChanged += OnFixedChanged;
+        OnFixedChanged(null, EventArgs.Empty);
+        _guess.Click += (_, _) => GuessLayout(path);
+        FormClosing += OnClosingStoreOptions;
+    }
+
     private static void AddRow(string label, System.Windows.Forms.Control control, System.Windows.Forms.TableLayoutPanel table)
     {
         table.Controls.Add(new System.Windows.Forms.Label { Text = label, AutoSize = true, Padding = new System.Windows.Forms.Padding(0, 5, 10, 0) });
@@ -323,7 +411,7 @@ internal sealed class OpenOptionsDialog : System.Windows.Forms.Form
             {
                 1 => CsvForge.Engine.Csv.SourceEncoding.Utf8,
                 2 => CsvForge.Engine.Csv.SourceEncoding.Windows1252,
-                3 => CsvForge.Engine.Csv.SourceEncoding.Utf16,
+                3 => CsvForge.Engine.Csv.SourceEncoding.Utf16Le,
                 _ => null
             },
             HasHeader = _header.SelectedIndex switch { 1 => true, 2 => false, _ => null },

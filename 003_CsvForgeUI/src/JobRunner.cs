@@ -3,8 +3,6 @@ namespace CsvForge.UI;
 using CsvForge.Engine;
 using CsvForge.Engine.Csv;
 
-using SOLMEVIO_Tools_LicensingUI;
-using SOLMEVIO_Tools_WinFormsKit;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -35,7 +35,7 @@ internal sealed class TidyDialog : OpDialog
                 // would show 0.
                 notes.Add($"{column.Misfits:N0} odd value(s), e.g. row {column.MisfitExamples.FirstOrDefault().Item1:N0}");
             }
-            if (column.Kind is ColumnKind.Date or ColumnKind.Times)
+            if (column.Kind is ColumnKind.Date or ColumnKind.DateTime)
             {
                 if (column.DateOrderMixed)
                 {
@@ -57,7 +57,7 @@ internal sealed class TidyDialog : OpDialog
                     recommended = true;
                 }
             }
-            if (column.Kind is ColumnKind.Number or ColumnKind.Integer)
+            if (column.Kind is ColumnKind.Decimal or ColumnKind.Integer)
             {
                 if (column.DirtyNumbers > 0)
                 {
@@ -89,17 +89,17 @@ internal sealed class TidyDialog : OpDialog
         Recipe recipe = new();
         // One fixDates step per date order. Columns with a sure order use their own, and unclear
         // or mixed ones use the "Unclear dates" choice.
-        foreach (IGrouping<string, ColumnTypeInfo> group in picked.Where(c => c.Kind is ColumnKind.Date or ColumnKind.Times).GroupBy(c => !c.DateOrderGuessed && !c.DateOrderMixed ? c.DateOrder == Engine.DateOrder.Dmy ? "dmy" : "mdy" : _guessed.SelectedIndex == 1 ? "dmy" : "mdy"))
+        foreach (IGrouping<string, ColumnTypeInfo> group in picked.Where(c => c.Kind is ColumnKind.Date or ColumnKind.DateTime).GroupBy(c => !c.DateOrderGuessed && !c.DateOrderMixed ? c.DateOrder == Engine.DateOrder.Dmy ? "dmy" : "mdy" : _guessed.SelectedIndex == 1 ? "dmy" : "mdy"))
         {
             recipe.Steps.Add(new RecipeStep
             {
                 Op = "fixDates",
                 Columns = [.. group.Select(c => "#" + (Array.IndexOf(_cols, c) + 1))],
                 From = group.Key,
-                To = group.Any(c => c.Kind == ColumnKind.Times) ? "auto" : "yyyy-MM-dd"
+                To = group.Any(c => c.Kind == ColumnKind.DateTime) ? "auto" : "yyyy-MM-dd"
             });
         }
-        List<ColumnTypeInfo> numbers = picked.Where(c => c.Kind is ColumnKind.Number or ColumnKind.Integer).ToList();
+        List<ColumnTypeInfo> numbers = picked.Where(c => c.Kind is ColumnKind.Decimal or ColumnKind.Integer).ToList();
         if (numbers.Count > 0)
         {
             // All number columns share a single fixNumbers step.
@@ -145,14 +145,14 @@ internal sealed class CheckDialog : OpDialog
             row.Kind.SelectedIndex = (guess != null ? guess[index].Kind : (ColumnKind?)null) switch
             {
                 ColumnKind.Integer => 1,
-                ColumnKind.Number => 2,
-                ColumnKind.Date or ColumnKind.Times => 3,
+                ColumnKind.Decimal => 2,
+                ColumnKind.Date or ColumnKind.DateTime => 3,
                 ColumnKind.Boolean => 4,
                 _ => 0
             };
             // Tag keeps a note that some date column looked day first, and the date-order box is
             // set from it once all rows are added.
-            if (guess != null && guess[index].Kind is ColumnKind.Date or ColumnKind.Times && guess[index].DateOrder == Engine.DateOrder.Dmy)
+            if (guess != null && guess[index].Kind is ColumnKind.Date or ColumnKind.DateTime && guess[index].DateOrder == Engine.DateOrder.Dmy)
             {
                 _dateOrder.Tag = 1;
             }

@@ -715,7 +715,7 @@ internal sealed class MainForm : Form
     private static RecipeInput InputFor(OpenOptions o) => new()
     {
         Delimiter = o.Delimiter switch { (byte)',' => "comma", (byte)';' => "semicolon", (byte)'\t' => "tab", (byte)'|' => "pipe", _ => "auto" },
-        Encoding = o.Encoding switch { SourceEncoding.Utf8 => "utf-8", SourceEncoding.Utf16LE or SourceEncoding.Utf16BE => "utf-16", SourceEncoding.Latin1 => "windows-1252", _ => "auto" },
+        Encoding = o.Encoding switch { SourceEncoding.Utf8 => "utf-8", SourceEncoding.Utf16Le or SourceEncoding.Utf16Be => "utf-16", SourceEncoding.Windows1252 => "windows-1252", _ => "auto" },
         Header = o.HasHeader,
         SkipLines = o.SkipLines,
         FixedWidth = o.FixedWidth,
@@ -1370,7 +1370,7 @@ internal sealed class MainForm : Form
                 row.Controls.Add(b);
             }
 
-            if (n.Kind == UpdateNoticeKind.UpdateAvailable)
+            if (n.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (n.ReleaseNotesUrl is not null) AddButton("Release notes", () => OpenUrl(n.ReleaseNotesUrl));
                 AddButton("Skip this version", () => _updateModel.SkipVersion(n));

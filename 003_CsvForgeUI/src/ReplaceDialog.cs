@@ -2,7 +2,6 @@ namespace CsvForge.UI;
 
 using CsvForge.Engine;
 using CsvForge.Engine.Recipes;
-using SOLMEVIO_Tools_WinFormsKit;
 using System;
 using System.Linq;
 using System.Windows.Forms;

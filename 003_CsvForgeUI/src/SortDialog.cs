@@ -48,13 +48,13 @@ internal sealed class SortDialog : OpDialog
                 ColumnTypeInfo info = guess[row.Column.SelectedIndex - 1];
                 row.Kind.SelectedIndex = info.Kind switch
                 {
-                    ColumnKind.Integer or ColumnKind.Number => 1,
-                    ColumnKind.Date or ColumnKind.Times => 2,
+                    ColumnKind.Integer or ColumnKind.Decimal => 1,
+                    ColumnKind.Date or ColumnKind.DateTime => 2,
                     _ => 0
                 };
                 // The date order is only ever switched to day first here and never back, so one
                 // day-first column keeps it for all keys.
-                if (info.Kind is ColumnKind.Date or ColumnKind.Times && info.DateOrder == Engine.DateOrder.Dmy)
+                if (info.Kind is ColumnKind.Date or ColumnKind.DateTime && info.DateOrder == Engine.DateOrder.Dmy)
                 {
                     _dateOrder.SelectedIndex = 1;
                 }
