@@ -77,7 +77,7 @@ internal sealed class FilterDialog : System.Windows.Forms.Form
         save.Click += OnOkClick;
         var cancel = new System.Windows.Forms.Button { Text = "Cancel", AutoSize = true, DialogResult = System.Windows.Forms.DialogResult.Cancel };
         buttons.Controls.AddRange(new System.Windows.Forms.Control[] { show, save, cancel });
-        var panel = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, FlowDirection = System.Windows.Forms.FlowDirection.TopDown, Dock = System.Windows.Forms.DockStyle.Fill };
+        var panel = new System.Windows.Forms.FlowLayoutPanel { AutoSize = true, FlowDirection = System.Windows.Forms.FlowDirection.TopDown, WrapContents = false, Dock = System.Windows.Forms.DockStyle.Fill };
         panel.Controls.AddRange(new System.Windows.Forms.Control[] { _match, _host, add, buttons });
         Controls.Add(panel);
         CancelButton = cancel;

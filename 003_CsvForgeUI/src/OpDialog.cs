@@ -40,6 +40,15 @@ internal abstract class OpDialog : Form
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
         Padding = new(12);
+        // Mono sizes an AutoSize top-down panel that may wrap as if it wrapped, which cuts off the
+        // buttons below it; in a dialog that grows to fit its content such a panel never needs to wrap.
+        Body.ControlAdded += (_, e) =>
+        {
+            if (e.Control is FlowLayoutPanel { FlowDirection: FlowDirection.TopDown } list)
+            {
+                list.WrapContents = false;
+            }
+        };
         FlowLayoutPanel panel = new() { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill };
         panel.Controls.Add(Body);
         if (fileOutput)
