@@ -15,7 +15,7 @@ public sealed class XlsxTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void OpeningAWorkbookReadsEveryKindOfCell()
+    public void Opening_a_workbook_reads_every_kind_of_cell()
     {
         // A title row, then a missing row 2 (both skipped, since skip lines count sheet rows), the
         // header in row 3 and two data rows. C4 is absent, B4 has a number format with a quoted
@@ -42,7 +42,7 @@ public sealed class XlsxTests : IDisposable
     }
 
     [Fact]
-    public void AWrittenWorkbookReadsBack()
+    public void A_written_workbook_reads_back()
     {
         string path = Path.Combine(_dir, "out.xlsx");
         string longText = new('x', 40_000);
@@ -68,7 +68,7 @@ public sealed class XlsxTests : IDisposable
     }
 
     [Fact]
-    public void AnUnknownSheetIsNamedInTheError()
+    public void An_unknown_sheet_is_named_in_the_error()
     {
         string path = Workbook("""<sheet name="Data" sheetId="1" r:id="rId1"/>""", "");
 
@@ -78,7 +78,7 @@ public sealed class XlsxTests : IDisposable
     }
 
     [Fact]
-    public void ListSheetsMarksHiddenSheets()
+    public void List_sheets_marks_hidden_sheets()
     {
         string path = Workbook(
             """<sheet name="Data" sheetId="1" r:id="rId1"/><sheet name="Lookup" sheetId="2" state="hidden" r:id="rId1"/>""", "");
