@@ -49,9 +49,10 @@ public sealed class XlsxTests : IDisposable
         using (FileStream fs = File.Create(path))
         using (XlsxWriter writer = new(fs, ["Id", "Text"]))
         {
-            // A control character XML cannot hold, a leading space, an embedded CRLF, an empty
-            // cell before a filled one, and a cell over Excel's limit.
-            writer.WriteRow(Row("1", " lead\u0001"));
+            // A leading space, a character outside the Basic Multilingual Plane before a control
+            // character XML cannot hold, an embedded CRLF, an empty cell before a filled one, and a
+            // cell over Excel's limit.
+            writer.WriteRow(Row("1", " lead \U0001F600\u0001"));
             writer.WriteRow(Row("2", "a\r\nb"));
             writer.WriteRow(Row("", "3"));
             writer.WriteRow(Row("4", longText));
@@ -64,7 +65,7 @@ public sealed class XlsxTests : IDisposable
         XlsxReader.ToCsv(path, null, 0, csv, null, default, out string? sheet);
 
         Assert.Equal("Sheet1", sheet);
-        Assert.Equal($"Id,Text\r\n1, lead\r\n2,\"a\r\nb\"\r\n,3\r\n4,{longText[..32_767]}\r\n", File.ReadAllText(csv));
+        Assert.Equal($"Id,Text\r\n1, lead \U0001F600\r\n2,\"a\r\nb\"\r\n,3\r\n4,{longText[..32_767]}\r\n", File.ReadAllText(csv));
     }
 
     [Fact]

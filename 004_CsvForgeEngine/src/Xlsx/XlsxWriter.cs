@@ -209,7 +209,7 @@ public sealed class XlsxWriter : IDisposable
         for (int i = 0; i < s.Length; i++)
         {
             if (XmlConvert.IsXmlChar(s[i])) sb?.Append(s[i]);
-            else if (i + 1 < s.Length && XmlConvert.IsXmlSurrogatePair(s[i + 1], s[i])) sb?.Append(s, i++, 2);
+            else if (i + 1 < s.Length && XmlConvert.IsXmlSurrogatePair(s[i + 1], s[i])) { sb?.Append(s, i, 2); i++; }
             else sb ??= new StringBuilder(s.Length).Append(s, 0, i);
         }
         return sb?.ToString() ?? s;
