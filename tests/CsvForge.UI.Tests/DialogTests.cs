@@ -4,6 +4,7 @@ using CsvForge.Core.Licensing;
 using CsvForge.Engine.Csv;
 using CsvForge.Engine.Ops;
 using CsvForge.Engine.Recipes;
+using CsvForge.Engine.Xlsx;
 
 namespace CsvForge.UI.Tests;
 
@@ -61,6 +62,28 @@ public sealed class DialogTests : IDisposable
     }
 
     private static string[] Lines(string file) => File.ReadAllLines(file);
+
+    // MainForm's own jobs have no public door, so the tests reach its members by name.
+    private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+    private static T Field<T>(MainForm main, string name) => (T)typeof(MainForm).GetField(name, Private)!.GetValue(main)!;
+
+    private static Task Call(MainForm main, string method, params object[] args) => (Task)typeof(MainForm).GetMethod(method, Private)!.Invoke(main, args)!;
+
+    /// <summary>Waits for one of MainForm's jobs, handling the window's messages as its message loop would.</summary>
+    private static void Wait(Task task)
+    {
+        while (!task.IsCompleted) Application.DoEvents();
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Opens a file the way File > Open does, then waits for the row count OpenAsync starts.</summary>
+    private static GridModel Open(MainForm main, string path)
+    {
+        Wait(Call(main, "OpenAsync", path, OpenOptions.Auto));
+        Wait(Field<Task>(main, "_indexTask"));
+        return Field<GridModel>(main, "_model");
+    }
 
     /// <summary>Fills one condition row of the filter dialog.</summary>
     private static void Condition(FilterDialog dlg, int row, string column, string op, string value, int type = 0)
@@ -219,13 +242,76 @@ public sealed class DialogTests : IDisposable
         // The scan MainForm runs for the open file; it has no public door, so the test reaches its members by name.
         using var main = new MainForm();
         using var model = new GridModel(CsvSource.Open(_people));
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
         typeof(MainForm).GetField("_model", Private)!.SetValue(main, model);
         typeof(MainForm).GetMethod("StartFilterScan", Private)!.Invoke(main, [filter.Conditions, filter.Any, filter.Description]);
         FieldInfo scanning = typeof(MainForm).GetField("_filterScanning", Private)!;
         for (int i = 0; i < 500 && (int)scanning.GetValue(main)! != 0; i++) Thread.Sleep(20);
         Assert.Equal(3, model.RowCount);
         Assert.Equal(["Ann", "Bob", "Cid"], Enumerable.Range(0, 3).Select(i => model.GetRow(i)![1]));
+    }
+
+    [Fact]
+    public void Opening_a_file_shows_its_rows_and_a_workbook_s_sheet()
+    {
+        string book = Path.Combine(_dir, "staff.xlsx");
+        using (FileStream fs = File.Create(book))
+        using (XlsxWriter writer = new(fs, ["Id", "Name"]))
+        {
+            RowBuffer row = new();
+            row.AddField("7");
+            row.AddField("Eve");
+            writer.WriteRow(row);
+            writer.Close();
+        }
+        using var main = new MainForm();
+
+        GridModel csv = Open(main, _people);
+        Assert.Equal(4, csv.RowCount);
+        Assert.Equal(["4", "Cid", "Rome", "20"], csv.GetRow(3));
+
+        // Opening the next file disposes the model of the one before.
+        using GridModel xlsx = Open(main, book);
+        Assert.Equal(["Id", "Name"], xlsx.Columns);
+        Assert.Equal(["7", "Eve"], xlsx.GetRow(0));
+        Assert.Contains("Excel sheet \"Sheet1\"", Field<Label>(main, "_fileInfo").Text);
+    }
+
+    [Fact]
+    public void Find_selects_the_row_holding_the_text_in_any_case_and_find_next_moves_on()
+    {
+        using var main = new MainForm();
+        using GridModel model = Open(main, _people);
+        VirtualGrid grid = Field<VirtualGrid>(main, "_grid");
+
+        Wait(Call(main, "FindAsync", "ANN", false));
+        Assert.Equal(0, grid.SelectedRow);
+        // Find next (F3) searches again for the last text, from the row after the selection.
+        Wait(Call(main, "FindAsync", Field<string>(main, "_lastFind"), true));
+        Assert.Equal(2, grid.SelectedRow);
+    }
+
+    [Fact]
+    public void Compare_lists_the_added_removed_and_changed_rows()
+    {
+        string newer = Write("people_new.csv", "Id,Name,City,Amount\r\n1,Ann,Oslo,10\r\n2,Bob,Paris,5\r\n4,Cid,Rome,20\r\n5,Dan,Rome,1\r\n");
+        using var dlg = new CompareDialog(_people, Header, _dir);
+        Find<TextBox>(dlg).Text = newer;
+        Find<CheckedListBox>(dlg).SetItemChecked(0, true);
+        Press(dlg, "Compare");
+        Assert.Equal(DialogResult.OK, dlg.DialogResult);
+
+        // What MainForm's CompareAsync runs once its plan check has passed, for a file opened with
+        // the automatic settings.
+        CompareSpec spec = dlg.Spec;
+        spec.Open = OpenOptions.Auto;
+        spec.Format = dlg.Result.Output.Format == "xlsx" ? "xlsx" : "csv";
+        CompareResult r = CompareJob.Run(_people, dlg.OtherFile, spec,
+            new RunOptions { Limits = Plan.Everything("Trial").Limits, OutputFolder = dlg.Result.Output.Folder, TempFolder = Paths.TempDir });
+
+        Assert.Equal(Path.Combine(_dir, "people_vs_people_new_diff.csv"), r.Files[0]);
+        string[] diff = Lines(r.Files[0]);
+        Assert.Equal("_change,_changed_columns,_old_values,Id,Name,City,Amount", diff[0]);
+        Assert.Equal(["added,,,5,Dan,Rome,1", "changed,City,City: Rome,2,Bob,Paris,5", "removed,,,3,ann ,Oslo,7"], diff.Skip(1).OrderBy(l => l));
     }
 
     [Fact]
