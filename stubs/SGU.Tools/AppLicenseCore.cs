@@ -16,8 +16,6 @@ public enum AppLicenseTier
 public enum LicenseStatus
 {
 	Unlicensed,
-	Trial,
-	Licensed,
 }
 
 /// <summary>What the product tells the licensing client about itself.</summary>
