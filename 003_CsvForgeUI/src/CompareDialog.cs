@@ -57,7 +57,9 @@ internal sealed class FilterDialog : System.Windows.Forms.Form
         _header = header;
         Text = "Filter rows";
         FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = ShowInTaskbar = false;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
         StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
         AutoSize = true;
         AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
@@ -305,7 +307,9 @@ internal sealed class OpenOptionsDialog : System.Windows.Forms.Form
         Options = current;
         Text = "Open " + System.IO.Path.GetFileName(path);
         FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = ShowInTaskbar = false;
+        MaximizeBox = false;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
         StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
         AutoSize = true;
         AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
