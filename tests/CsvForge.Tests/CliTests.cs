@@ -113,6 +113,9 @@ public sealed class CliTests : IDisposable
         Assert.Equal("Id\tName\n1\tAnn\n", Lines("a_converted.tsv"));
         Assert.StartsWith("PK", Lines("a_converted.xlsx"));
         Assert.StartsWith("PAR1", Lines("a_converted.parquet"));
+        // A tab character given as the delimiter, as a shell or a decoded JSON escape hands it on.
+        Assert.Equal(CliApp.Ok, (await Run("convert", Path.Combine(_dir, "a.csv"), "--to", "csv", "--output-delimiter", "\t")).Code);
+        Assert.Equal("Id\tName\n1\tAnn\n", Lines("a_converted.csv"));
     }
 
     [Fact]

@@ -183,6 +183,19 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public void A_remapped_row_drops_the_columns_its_map_leaves_out_and_keeps_its_extra_fields()
+    {
+        string path = WriteFile("wide.csv", "A,B,C\r\n1,2,3\r\n4,5,6,7\r\n");
+        using CsvSource source = CsvSource.Open(path, new OpenOptions(), _dir);
+        using var feed = new RowFeed([source], [[1, 0]], false, OperationLimits.Unlimited, "Reading", null, default);
+        var row = new RowBuffer();
+        Assert.True(feed.Next(row));
+        Assert.Equal(["2", "1"], row.ToStrings());
+        Assert.True(feed.Next(row));
+        Assert.Equal(["5", "4", "7"], row.ToStrings());
+    }
+
+    [Fact]
     public void A_fixed_width_file_opens_twice()
     {
         string path = WriteFile("report.txt",

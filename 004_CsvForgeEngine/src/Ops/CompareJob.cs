@@ -280,7 +280,9 @@ public static class CompareJob
             long rowsToWrite = Math.Max(1, res.RowsB + res.RowsA);
             long writeDone = 0;
 
-            // The added and changed rows, from the new file.
+            // The added and changed rows, from the new file. The old-file row fetcher is disposed
+            // with the feed, so a failure here still closes its file.
+            using (fetchA)
             using (var feed = new RowFeed(new[] { b }, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct))
             {
                 long ord = 0;
@@ -320,7 +322,6 @@ public static class CompareJob
                     sink.Write(o);
                 }
             }
-            fetchA?.Dispose();
 
             // The removed rows, from the old file, in order.
             if (res.Removed > 0)

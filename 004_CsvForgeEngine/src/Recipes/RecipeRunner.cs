@@ -149,6 +149,7 @@ public static class RecipeRunner
             if (rejectSink is not null) result.Files.AddRange(rejectSink.Commit());
             result.Warnings.AddRange(sink.Warnings);
             if (duplicateSink is not null) result.Warnings.AddRange(duplicateSink.Warnings);
+            if (rejectSink is not null) result.Warnings.AddRange(rejectSink.Warnings);
             // Cleared once committed, so the finally block does not abort or dispose sinks whose
             // files are already finished.
             sink = null;
@@ -426,8 +427,9 @@ public static class RecipeRunner
     /// <summary>"auto", "comma", "semicolon", "tab", "pipe" or a single character.</summary>
     public static byte? ParseDelimiter(string? s)
     {
-        // Null or blank means detect the delimiter from the file.
-        if (string.IsNullOrWhiteSpace(s)) return null;
+        // Null or blank means detect the delimiter from the file; a lone tab character is the tab
+        // delimiter, not blank.
+        if (string.IsNullOrWhiteSpace(s)) return s == "\t" ? (byte)'\t' : null;
         return s.Trim().ToLowerInvariant() switch
         {
             "auto" => null,

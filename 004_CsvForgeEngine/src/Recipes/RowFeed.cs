@@ -104,13 +104,13 @@ public sealed class RowFeed : IDisposable
         if (_maps is not null)
         {
             var map = _maps[_index];
-            int needed = 0;
-            // The mapping may name fewer columns than the header; needed is one past the highest
-            // index it reads, e.g. map {2,0,1} gives 3.
+            int needed = width;
+            // The mapping may name fewer columns than the header; needed is the header's width or
+            // one past the highest index it reads, whichever is more, e.g. map {2,0,1} gives 3.
             foreach (var m in map) if (m + 1 > needed) needed = m + 1;
             // A row longer than the header (a trailing comma is a column, not nothing) has
             // fields the mapping never names. They are re-added after the remap, or Remap
-            // would throw on the count and the row would be lost. Rows that fit the header
+            // would drop them and their values would be lost. Rows that fit the header
             // keep the plain swap, so this changes nothing for well-formed input.
             int extra = Math.Max(0, row.Count - needed);
             if (extra == 0)
