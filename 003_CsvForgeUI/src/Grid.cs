@@ -89,13 +89,14 @@ internal sealed class VirtualGrid : Control
     public void SourceChanged()
     {
         // source schema may change (delete column) — sync widths before paint
-        if (_src != null && _widths.Length < _src.Columns.Count)
+        if (_src != null && _widths.Length != _src.Columns.Count)
         {
-            // Widths only grow here. New columns get 100 px, and surplus widths remain after
-            // columns are removed.
+            // New columns get 100 px; after columns are removed the surplus widths go, and a
+            // selection past the last column moves onto it.
             int old = _widths.Length;
             Array.Resize(ref _widths, _src.Columns.Count);
             for (int i = old; i < _widths.Length; i++) _widths[i] = 100;
+            _selCol = Math.Min(_selCol, _widths.Length - 1);
         }
         UpdateScrollBars(); Invalidate();
     }
