@@ -12,7 +12,7 @@ public enum UpdateNoticeKind
 }
 
 /// <summary>
-/// One line for the Verification window's License tab, ready for the UI.
+/// One line for the update notices at the top of the main window, ready for the UI.
 /// </summary>
 public sealed record UpdateNotice(
 	UpdateNoticeKind Kind,
