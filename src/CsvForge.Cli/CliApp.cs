@@ -395,7 +395,7 @@ public static partial class CliApp
         if (a.Has("--line-ending")) r.Output.LineEnding = a.Get("--line-ending");
     }
 
-    /// Append one line per command to the run log (a command-line log is the same log the app writes).
+    /// Append one entry per command to the run log (a command-line log is the same log the app writes).
     internal static void WriteRunLog(string path, string recipe, IReadOnlyList<string> inputs, RunResult? r,
         string? failure, int code, TimeSpan elapsed)
         => Core.Config.RunLog.Write(path, Version, "run", recipe, inputs, r, failure, code, elapsed, null);

@@ -48,7 +48,7 @@ static async Task<int> MainAsync(string[] args)
 	{
 		Log.Error(exception, "CLI.Command failed");
 		Console.Error.WriteLine("CsvForge stopped because of an unexpected error. It has been reported to SOLMEVIO.");
-		return 2;
+		return CliApp.Failed;
 	}
 	finally
 	{
