@@ -94,7 +94,7 @@ public static class CompareJob
         var whB = new KeyHasher(compared.Select(c => c.dst).ToArray(), spec.Trim, spec.IgnoreCase);
 
         long estimate = Math.Max(a.EstimateRows(), b.EstimateRows());
-        // Three quarters of the memory budget goes to the key table, at 32 bytes a key; the other
+        // Three quarters of the memory budget goes to the key table, at 32 bytes a slot; the other
         // quarter is left for everything else.
         long maxKeys = KeyTable.MaxKeysForBudget(options.MemoryBudgetBytes / 4 * 3, 32);
         // The in-memory join is used only while the larger estimate stays below 80% of the keys
@@ -107,7 +107,7 @@ public static class CompareJob
         var removedA = new LongBitSet();
         var changed = new List<(long dst, long srcRow)>();
 
-        var hash = new Joiner(res, addedB, removedA, changed,
+        var joiner = new Joiner(res, addedB, removedA, changed,
             KeyTable.MaxSlotsForBudget(options.MemoryBudgetBytes / 4 * 3, 32));
 
         string tmp = options.TempFolder ?? Path.Combine(Path.GetTempPath(), "CsvForge");
@@ -125,7 +125,7 @@ public static class CompareJob
             // In memory, one partition covers both files, so the table is opened once here and
             // closed once after the new file has been read.
             if (!external)
-                hash.StartPartition(Math.Min(a.EstimateRows(), maxKeys));
+                joiner.StartPartition(Math.Min(a.EstimateRows(), maxKeys));
 
             // The old file: key hash, whole-row hash, and its record number.
             using (var feed = new RowFeed(new[] { a }, null, false, options.Limits, "Reading the old file", options.Progress, options.Ct))
@@ -141,7 +141,7 @@ public static class CompareJob
                     if (external)
                         storeA!.Add(klo, khi, rh, ord);
                     else
-                        hash.AddA(klo, khi, rh, ord);
+                        joiner.AddA(klo, khi, rh, ord);
                     // The ordinal counts the records the feed returns, starting at 0. The bit sets
                     // and the changed list rely on this, and the output pass numbers rows the same
                     // way so the two passes line up.
@@ -162,7 +162,7 @@ public static class CompareJob
                     if (external)
                         storeB!.Add(klo, khi, rh, ord);
                     else
-                        hash.ProbeB(klo, khi, rh, ord);
+                        joiner.ProbeB(klo, khi, rh, ord);
                     ord++;
                 }
                 res.RowsB = ord;
@@ -170,7 +170,7 @@ public static class CompareJob
 
             if (!external)
             {
-                hash.FinishPartition();
+                joiner.FinishPartition();
             }
             else
             {
@@ -183,12 +183,12 @@ public static class CompareJob
                     // The old file's records of this partition are all loaded before any new-file
                     // record is probed, so every probe sees the whole of the old side for its
                     // keys.
-                    hash.StartPartition(storeA.RecordCount(p));
+                    joiner.StartPartition(storeA.RecordCount(p));
                     foreach (var (klo, khi, rh, ord) in storeA.Read(p))
-                        hash.AddA(klo, khi, rh, ord);
+                        joiner.AddA(klo, khi, rh, ord);
                     foreach (var (klo, khi, rh, ord) in storeB!.Read(p))
-                        hash.ProbeB(klo, khi, rh, ord);
-                    hash.FinishPartition();
+                        joiner.ProbeB(klo, khi, rh, ord);
+                    joiner.FinishPartition();
                     // Each partition is truncated once it is joined, so disk use falls as the join
                     // goes on.
                     storeA.Clear(p);
@@ -255,7 +255,7 @@ public static class CompareJob
             sink.Begin(cols.ToArray());
 
             int wB = b.Header.Length;
-            var sb = new RowBuffer();         // the row that was read
+            var row = new RowBuffer();        // the row that was read
             var o = new RowBuffer();          // what gets written
 
             // The changed rows of the new file, and which old file row each belongs to.
@@ -286,27 +286,27 @@ public static class CompareJob
             using (var feed = new RowFeed(new[] { b }, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct))
             {
                 long ord = 0;
-                while (feed.Next(sb))
+                while (feed.Next(row))
                 {
                     long rec = ord++;
                     if (++writeDone % 8192 == 0)
                         options.Progress?.Report(new JobProgress("Writing the differences", writeDone, rowsToWrite, writeDone));
                     if (addedB.Get(rec))
                     {
-                        Emit(o, "added", "", "", sb, wB, onlyA.Count);
+                        Emit(o, "added", "", "", row, wB, onlyA.Count);
                         sink.Write(o);
                         continue;
                     }
-                    if (matchOfDst == null || !matchOfDst.TryGetValue(rec, out long srRec))
+                    if (matchOfDst == null || !matchOfDst.TryGetValue(rec, out long oldRec))
                         continue;
                     // An old row the index cannot return is treated as having no fields, so every
                     // compared column then reports an empty old value.
-                    var oldRow = fetchA!.GetRow(srRec) ?? Array.Empty<string>();
+                    var oldRow = fetchA!.GetRow(oldRec) ?? Array.Empty<string>();
                     var names = new List<string>();
                     var diffs = new List<string>();
                     foreach (var (i, j) in compared)
                     {
-                        string av = sb.GetString(j);
+                        string av = row.GetString(j);
                         // A short old row counts as empty in the columns it lacks.
                         string ov = i < oldRow.Length ? oldRow[i] : "";
                         // Values are compared with the same trim and case rules as the hashes, so
@@ -318,7 +318,7 @@ public static class CompareJob
                             diffs.Add(b.Header[j] + ": " + ov);
                         }
                     }
-                    Emit(o, "changed", string.Join("; ", names), string.Join("; ", diffs), sb, wB, onlyA.Count);
+                    Emit(o, "changed", string.Join("; ", names), string.Join("; ", diffs), row, wB, onlyA.Count);
                     sink.Write(o);
                 }
             }
@@ -334,7 +334,7 @@ public static class CompareJob
 
                 using var feed = new RowFeed(new[] { a }, null, false, OperationLimits.Unlimited, "Writing the differences", null, options.Ct);
                 long ord = 0;
-                while (feed.Next(sb))
+                while (feed.Next(row))
                 {
                     long rec = ord++;
                     if (++writeDone % 8192 == 0)
@@ -346,7 +346,7 @@ public static class CompareJob
                     o.AddField("");
                     o.AddField("");
                     foreach (int j in idx)
-                        o.AddField(sb.Field(j));
+                        o.AddField(row.Field(j));
                     sink.Write(o);
                 }
             }
@@ -367,25 +367,25 @@ public static class CompareJob
         // same comparison again keeps both summaries and neither result is lost.
         string summary = Path.Combine(Path.GetDirectoryName(res.Files[0])!,
             Path.GetFileNameWithoutExtension(res.Files[0]) + "_summary.txt");
-        var sb2 = new System.Text.StringBuilder();
-        sb2.AppendLine("CsvForge comparison");
-        sb2.AppendLine($"Old file: {a.DisplayName} ({res.RowsA:N0} rows)");
-        sb2.AppendLine($"New file: {b.DisplayName} ({res.RowsB:N0} rows)");
-        sb2.AppendLine($"Key: {(spec.Keys.Count > 0 ? string.Join(", ", res.KeyColumns) : "(whole row)")}");
-        sb2.AppendLine($"Compared columns: {string.Join(", ", res.ComparedColumns)}");
-        sb2.AppendLine();
-        sb2.AppendLine($"Added:     {res.Added:N0}");
-        sb2.AppendLine($"Removed:   {res.Removed:N0}");
-        sb2.AppendLine($"Changed:   {res.Changed:N0}");
-        sb2.AppendLine($"Unchanged: {res.Unchanged:N0}");
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine("CsvForge comparison");
+        sb.AppendLine($"Old file: {a.DisplayName} ({res.RowsA:N0} rows)");
+        sb.AppendLine($"New file: {b.DisplayName} ({res.RowsB:N0} rows)");
+        sb.AppendLine($"Key: {(spec.Keys.Count > 0 ? string.Join(", ", res.KeyColumns) : "(whole row)")}");
+        sb.AppendLine($"Compared columns: {string.Join(", ", res.ComparedColumns)}");
+        sb.AppendLine();
+        sb.AppendLine($"Added:     {res.Added:N0}");
+        sb.AppendLine($"Removed:   {res.Removed:N0}");
+        sb.AppendLine($"Changed:   {res.Changed:N0}");
+        sb.AppendLine($"Unchanged: {res.Unchanged:N0}");
         foreach (string w in res.Warnings)
-            sb2.AppendLine().AppendLine("Note: " + w);
+            sb.AppendLine().AppendLine("Note: " + w);
         string summaryPath = summary;
         // Numbering starts at 2 and climbs until it finds a name that does not exist yet, so an
         // earlier summary is never overwritten.
         for (int n = 2; File.Exists(summaryPath); n++)
             summaryPath = OutputFile.Unique(summary, n);
-        File.WriteAllText(summaryPath, sb2.ToString(), new System.Text.UTF8Encoding(true));
+        File.WriteAllText(summaryPath, sb.ToString(), new System.Text.UTF8Encoding(true));
         res.Files.Add(summaryPath);
     }
 

@@ -565,10 +565,10 @@ public sealed class ExternalSorter : IDisposable
                             throw new IOException("A temporary sort file is damaged.");
                         }
                     }
-                    int n2 = Math.Min(fl - got, _bufLen - _bufPos);
-                    _buf.AsSpan(_bufPos, n2).CopyTo(dest.Slice(got));
-                    _bufPos += n2;
-                    got += n2;
+                    int take = Math.Min(fl - got, _bufLen - _bufPos);
+                    _buf.AsSpan(_bufPos, take).CopyTo(dest.Slice(got));
+                    _bufPos += take;
+                    got += take;
                 }
                 Row.Advance(fl);
                 Row.EndField();
@@ -602,13 +602,13 @@ public sealed class ExternalSorter : IDisposable
                 _runs[i] = new Run(s._runFiles[i], cap, i, s._keys.Length);
                 if (_runs[i].Advance())
                 {
-                    Keys(_runs[i]);
+                    SetKeyNumbers(_runs[i]);
                     _heap.Enqueue(i, i);
                 }
             }
         }
 
-        private void Keys(Run r)
+        private void SetKeyNumbers(Run r)
         {
             for (int k = 0; k < _s._keys.Length; k++)
             {
@@ -641,7 +641,7 @@ public sealed class ExternalSorter : IDisposable
                 Run r = _runs[_last];
                 if (r.Advance())
                 {
-                    Keys(r);
+                    SetKeyNumbers(r);
                     _heap.Enqueue(_last, _last);
                 }
                 _last = -1;

@@ -45,7 +45,7 @@ public enum ParquetKind
 
 /// <summary>
 ///  <para>
-///  Sink for rows.  Target implementations: delimited files, Parquet, XLSX, SQLite.</para>
+///  Sink for rows.  Target implementations: delimited files, Parquet, XLSX.</para>
 ///  <para>Builds the final data in a temporary file and renames it on commit.</para>
 /// </summary>
 public interface IRowSink : IDisposable

@@ -111,7 +111,6 @@ public sealed class KeyHasher
             }
             break;
         }
-        int start = a;
-        return f.Slice(start, b - start);
+        return f.Slice(a, b - a);
     }
 }

@@ -208,12 +208,12 @@ public sealed class ParquetFileSink : IRowSink
     public static Column Create(ParquetKind kind, string name, int capacity) => kind switch
     {
       ParquetKind.Text => new TextColumn(capacity) { Name = name, Field = new DataField<string>(name, true) },
-      ParquetKind.Int64 => new Typed<long>(capacity, TryInt64, "Int64 (whole number)") { Name = name, Field = new DataField<long?>(name) },
-      ParquetKind.Double => new Typed<double>(capacity, TryDouble, "Double (number)") { Name = name, Field = new DataField<double?>(name) },
-      ParquetKind.Boolean => new Typed<bool>(capacity, TryBool, "Boolean (true/false)") { Name = name, Field = new DataField<bool?>(name) },
-      ParquetKind.Date => new Typed<DateOnly>(capacity, TryDate, "Date") { Name = name, Field = new DataField<DateOnly?>(name) },
+      ParquetKind.Int64 => new TypedColumn<long>(capacity, TryInt64, "Int64 (whole number)") { Name = name, Field = new DataField<long?>(name) },
+      ParquetKind.Double => new TypedColumn<double>(capacity, TryDouble, "Double (number)") { Name = name, Field = new DataField<double?>(name) },
+      ParquetKind.Boolean => new TypedColumn<bool>(capacity, TryBool, "Boolean (true/false)") { Name = name, Field = new DataField<bool?>(name) },
+      ParquetKind.Date => new TypedColumn<DateOnly>(capacity, TryDate, "Date") { Name = name, Field = new DataField<DateOnly?>(name) },
       // A timestamp not adjusted to UTC, in microseconds: the wall time is stored as resolved.
-      ParquetKind.Timestamp => new Typed<DateTime>(capacity, TryTimestamp, "Timestamp (date and time)") { Name = name,
+      ParquetKind.Timestamp => new TypedColumn<DateTime>(capacity, TryTimestamp, "Timestamp (date and time)") { Name = name,
         Field = new DateTimeDataField(name, DateTimeFormat.Timestamp, false,
           DateTimeTimeUnit.Micros, true) },
       _ => throw new ArgumentOutOfRangeException(nameof(kind)),
@@ -254,7 +254,7 @@ public sealed class ParquetFileSink : IRowSink
   /// A typed column. The writer takes one contiguous value list per column per row group. Empty fields become nulls;
   /// a field that cannot be parsed as the declared type is rejected with a clear error rather than guessed at.
   /// </summary>
-  private sealed class Typed<T>(int capacity, TryParseField<T> parse, string typeName) : Column where T : struct
+  private sealed class TypedColumn<T>(int capacity, TryParseField<T> parse, string typeName) : Column where T : struct
   {
     private T?[] _values = new T?[capacity];
     private int _count;

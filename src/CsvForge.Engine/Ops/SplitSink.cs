@@ -23,7 +23,7 @@ public sealed class SplitSink : IRowSink
     /// When set, every part is made through this factory and the sink behaves as spreadsheet
     /// output.
     /// </summary>
-    private readonly Func<string, IRowSink>? _partSink;
+    private readonly Func<string, IRowSink>? _partFactory;
     private readonly WriterOptions _options;
     private readonly bool _xlsx;
     private readonly HashSet<string> _protected;
@@ -48,12 +48,12 @@ public sealed class SplitSink : IRowSink
 
     public SplitSink(SplitSpec spec, string folder, string baseName, string extension,
                      WriterOptions options, bool xlsx, IEnumerable<string> protectedPaths,
-                     Func<string, IRowSink>? partSink = null)
+                     Func<string, IRowSink>? partFactory = null)
     {
-        _partSink = partSink;
+        _partFactory = partFactory;
         // A part factory forces the spreadsheet path, so the rows, size and column checks in
         // WriteXlsx apply to it.
-        if (partSink is not null) xlsx = true;
+        if (partFactory is not null) xlsx = true;
         _spec = spec;
         _folder = folder;
         _baseName = baseName;
@@ -160,8 +160,8 @@ public sealed class SplitSink : IRowSink
         if (_xlsxCurrent is null || _xlsxCurrent.RowsWritten >= _spec.Rows)
         {
             string file = Path.Combine(_folder, $"{_baseName}_part{_xlsxParts.Count + 1:D4}{_ext}");
-            _xlsxCurrent = _partSink is not null
-                ? _partSink(file)
+            _xlsxCurrent = _partFactory is not null
+                ? _partFactory(file)
                 : new XlsxFileSink(file, _protected);
             _xlsxCurrent.Begin(_header);
             _xlsxParts.Add(_xlsxCurrent);

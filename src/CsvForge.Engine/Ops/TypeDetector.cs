@@ -111,7 +111,7 @@ public static partial class TypeDetector
     /// <summary>
     /// Always returns true; n is the number of chars written into the buffer.
     /// </summary>
-    private static bool CleanSupportChars(ReadOnlySpan<byte> f, Span<char> buffer, out int n)
+    private static bool DecodeUtf8(ReadOnlySpan<byte> f, Span<char> buffer, out int n)
     {
         // The cell is decoded as UTF-8; no cell is refused.
         n = Encoding.UTF8.GetChars(f, buffer);
@@ -119,7 +119,7 @@ public static partial class TypeDetector
     }
 
     /// <summary>
-    /// Needs exactly ten characters in the shape dddd-dd-dd, checked at four digit places only.
+    /// Needs exactly ten characters in the shape dddd-dd-dd, checked at three digit places only.
     /// </summary>
     private static bool IsIso(ReadOnlySpan<char> t) =>
         t.Length >= 10 && t[4] == '-' && t[7] == '-' && char.IsDigit(t[0]) && char.IsDigit(t[5]) && char.IsDigit(t[8]) &&
@@ -133,7 +133,7 @@ public static partial class TypeDetector
         return false;
     }
 
-    private static void Hit(Acc a, int cls, long rowNumber, ReadOnlySpan<byte> f)
+    private static void CountAsText(Acc a, int cls, long rowNumber, ReadOnlySpan<byte> f)
     {
         // Counts the cell as text whatever class was given, and keeps at most three examples of
         // that class.

@@ -10,11 +10,11 @@ public static partial class TypeDetector
         // No number or date the parsers read is longer than 64 characters.
         if (field.Length > 64)
         {
-            Hit(a, ClassText, rowNumber, field);
+            CountAsText(a, ClassText, rowNumber, field);
             return;
         }
         Span<char> buffer = stackalloc char[64];
-        CleanSupportChars(field, buffer, out int n);
+        DecodeUtf8(field, buffer, out int n);
         ReadOnlySpan<char> t = buffer[..n].Trim();
         if (t.IsEmpty)
         {
@@ -50,6 +50,6 @@ public static partial class TypeDetector
             else if (ambiguous) a.Ambiguous++;
             return;
         }
-        Hit(a, ClassText, rowNumber, field);
+        CountAsText(a, ClassText, rowNumber, field);
     }
 }
