@@ -10,8 +10,7 @@ public static class DateParser
     public static bool TryParse(string text, out DateTime value)
     {
         text = text.Trim();
-        // The day limit is checked with DaysInMonth, so "2023-02-30" fails the fast path. The
-        // clamp keeps DaysInMonth from throwing when the year is 10000 or more.
+        // The day limit is checked with DaysInMonth, so "2023-02-30" fails the fast path.
         if (text.Length >= 10 && text[4] == '-' && text[7] == '-'
             && int.TryParse(text.AsSpan(0, 4), out int y) && int.TryParse(text.AsSpan(5, 2), out int mo)
             && int.TryParse(text.AsSpan(8, 2), out int dd)

@@ -7,12 +7,12 @@ namespace CsvForge.Engine.Recipes;
 /// </summary>
 public enum ErrorMode { Keep, Empty, Fail }
 
-// The step interfaces (SPEC 6.4, SDD 5.3). Lives in Recipes — Csv is the bottom of
+// The step interfaces. Lives in Recipes — Csv is the bottom of
 // the dependency order and must not know steps or the pipeline exist.
 
 /// <summary>
-///  <para>What PLACE does with a field no band claims (SPEC 6.8): REPORT → count only,
-///  REJECT → the row goes to the fallback, FAIL → the run fails (exit 3, staged).</para>
+///  <para>What a validate step does with a row that breaks a rule: Report → count only,
+///  Reject → the row goes to the reject file, Fail → the run fails.</para>
 /// </summary>
 public enum InvalidMode { Report, Reject, Fail }
 

@@ -72,7 +72,7 @@ public sealed class Predicate
 
         if (op is "matches" or "notmatches")
         {
-            // One field in the whole run: NonBacktracking (bounded) when it can; otherwise backtracking with a
+            // One regex for the whole run: NonBacktracking (bounded) when it can; otherwise backtracking with a
             // safety timeout rather than risk an unbounded walk on input the user didn't write.
             RegexOptions ro = RegexOptions.CultureInvariant | (ic ? RegexOptions.IgnoreCase : RegexOptions.None);
             Regex rx;
@@ -88,8 +88,8 @@ public sealed class Predicate
         // parsed once, up front — a bad value fails the run, not every row.
         if (type == "number" && op is "equals" or "notequals" or "greaterthan" or "greaterorequal" or "lessthan" or "lessorequal")
         {
-            // The operator list only binds to the type == "number" check through the usual
-            // precedence of "and" over "or".
+            // The "or"s combine the patterns of one "is" test, so the whole operator list is a
+            // single test joined to the type check by "&&".
             if (!NumberParser.TryParse(value, out double target))
                 throw new RecipeException($"\"{value}\" is not a number (condition on column \"{c.Column}\").");
             return f =>

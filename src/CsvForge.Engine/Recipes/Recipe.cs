@@ -84,7 +84,7 @@ public sealed class RecipeInput
     public int    SkipLines { get; set; }
     public string? FixedWidth { get; set; }           // column1:8,column2:17:number
     public string? Sheet { get; set; }                // for .xlsx / .xlsm
-    public string Headers { get; set; } = "union";    // "union" (pad gaps) or "strict" (refuse to guess)
+    public string Headers { get; set; } = "union";    // "union" (pad gaps), "strict" (refuse to guess) or "position"
     public bool Merge { get; set; }                   // multi-file: stack them all into one
     public bool SourceColumn { get; set; }
 }
@@ -110,13 +110,13 @@ public sealed class RecipeStep
     /// as its any flag.
     /// </summary>
     public string Match { get; set; } = "all";         // filter: "all" (and) or "any" (or)
-    public bool Trim { get; set; }                     // distinct: trim keys and rows first
-    public string Keep { get; set; } = "first";        // distinct: "first" | "last" | "none"
-    public bool WriteDuplicates { get; set; }          // distinct: write the duplicates file
-    public bool Optional { get; set; }                 // join: keep unmatched rows
+    public bool Trim { get; set; }                     // dedupe: trim the key values before comparing
+    public string Keep { get; set; } = "first";        // dedupe: "first" | "last"
+    public bool WriteDuplicates { get; set; }          // dedupe: write the duplicates file
+    public bool Optional { get; set; }                 // skip the step, with a warning, when a column it names is missing
     public List<SortKey>? By { get; set; }
-    public string? From { get; set; }                  // add: copy from this column
-    public string? To { get; set; }                    // convert_date
+    public string? From { get; set; }                  // fixDates: how the dates are written (mdy, dmy, ymd or a format)
+    public string? To { get; set; }                    // fixDates: the format to write (yyyy-MM-dd when not set)
     public string? Decimal { get; set; }
     public int? Decimals { get; set; }
     public string? OnError { get; set; }               // "blank" | "keep" | "fail"
@@ -143,7 +143,7 @@ public sealed class SortKey
     public string Column { get; set; } = "";
     public string Order { get; set; } = "asc";
     public string Type { get; set; } = "text";         // text | number | date
-    public bool? IgnoreCase { get; set; }              // null = follow the case-sensitive switch
+    public bool? IgnoreCase { get; set; }              // null = ignore case
     public string? From { get; set; }
 }
 
@@ -157,19 +157,19 @@ public sealed class RecipeCondition
     public string Is { get; set; } = "equals";         // equals | notEquals | contains | notContains | startsWith | endsWith | isEmpty | isNotEmpty | greaterThan | lessThan | matches
     public string? Value { get; set; }
     public string Type { get; set; } = "text";         // text | number | date — number/date compare as values, not text
-    public bool? IgnoreCase { get; set; }              // null = follow the case-sensitive switch
+    public bool? IgnoreCase { get; set; }              // null = ignore case
 }
 
 public sealed class RecipeOutput
 {
-    public string Format { get; set; } = "csv";        // csv | xlsx | json | parquet
+    public string Format { get; set; } = "csv";        // csv | tsv | xlsx | parquet
     public string? Delimiter { get; set; }             // null = same as input
     public string Encoding { get; set; } = "auto";
     public bool? Bom { get; set; }
     public string LineEnding { get; set; } = "auto";
     public string Name { get; set; } = "{input}_out";
     public string Folder { get; set; } = "";
-    public string ParquetTypes { get; set; } = "text"; // text | typed
+    public string ParquetTypes { get; set; } = "text"; // text | auto
     public SplitSpec? Split { get; set; }
 }
 

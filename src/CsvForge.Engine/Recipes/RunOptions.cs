@@ -18,7 +18,7 @@ public sealed class RunOptions
     public CancellationToken Ct { get; init; }
 
     /// <summary>
-    /// Where outputs land when the recipe names a bare filename. Null = just resolve the recipe's path.
+    /// Where outputs land; it wins over the recipe's folder. Null = the recipe's folder, else the first input's folder.
     /// </summary>
     public string? OutputFolder { get; init; }
 
@@ -31,12 +31,12 @@ public sealed class RunOptions
     /// <summary>Test hook: cap in-memory sort-run bytes so the external k-way merge path runs on small files.</summary>
     public long? SortChunkBytes { get; init; }
     /// <summary>
-    /// Test hook: <c>true</c> = use the thread-pool parallel phases, <c>false</c> = force the inline
+    /// Test hook: <c>true</c> = read and write on threads of their own, <c>false</c> = force the inline
     /// sequential path. Leave null for production.
     /// </summary>
     public bool? Threaded { get; init; }
     /// <summary>
-    /// Placed apart from the folder options above; it is read only by code outside this file.
+    /// An exact output file: it wins over the folders and the recipe's name, and its extension sets the format.
     /// </summary>
     public string? OutputPath { get; init; }
 }

@@ -143,7 +143,7 @@ public sealed partial class ValidateStep : IReportingStep, IRowStep
         return new ValidateStep(rules.ToArray(), mode, header);
     }
 
-    /// min or max of a rule: a number, a date, or nothing for the types text, boolean and email.
+    /// min or max of a rule: a number or a date; the other types refuse one.
     private static void ParseBound(string text, string type, ValidateStep.Rule rule, bool min)
     {
         // Integer bounds are read as doubles too, so a min of "2.5" is accepted for an integer
