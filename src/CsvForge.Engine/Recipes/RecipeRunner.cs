@@ -103,8 +103,7 @@ public static class RecipeRunner
                         // FindDuplicates numbers them. Both passes must run the same Before steps
                         // over the same inputs in the same order, or the bit set marks the wrong
                         // rows.
-                        var index = rowIndex++;
-                        if (duplicates.Get(index))
+                        if (duplicates.Get(rowIndex++))
                         {
                             // off: a duplicate is simply not written
                             duplicateSink?.Write(row);
@@ -406,10 +405,10 @@ public static class RecipeRunner
     }
 
     /// <summary>An input's reading rules.</summary>
-    public static OpenOptions ToOpenOptions(RecipeInput i) => new()
+    public static OpenOptions ToOpenOptions(RecipeInput input) => new()
     {
-        Delimiter = ParseDelimiter(i.Delimiter),
-        Encoding = (i.Encoding ?? "auto").Trim().ToLowerInvariant() switch
+        Delimiter = ParseDelimiter(input.Delimiter),
+        Encoding = (input.Encoding ?? "auto").Trim().ToLowerInvariant() switch
         {
             "auto" or "" => null,
             "utf8" or "utf-8" => CsvForge.Engine.Csv.SourceEncoding.Utf8,
@@ -418,10 +417,10 @@ public static class RecipeRunner
             "1252" or "ansi" or "windows-1252" => CsvForge.Engine.Csv.SourceEncoding.Windows1252,
             _ => throw new RecipeException("Input encoding must be auto, utf-8, utf-16 or windows-1252."),
         },
-        HasHeader = i.Header,
-        SkipLines = i.SkipLines,
-        FixedWidth = string.IsNullOrWhiteSpace(i.FixedWidth) ? null : i.FixedWidth,
-        Sheet = string.IsNullOrWhiteSpace(i.Sheet) ? null : i.Sheet,
+        HasHeader = input.Header,
+        SkipLines = input.SkipLines,
+        FixedWidth = string.IsNullOrWhiteSpace(input.FixedWidth) ? null : input.FixedWidth,
+        Sheet = string.IsNullOrWhiteSpace(input.Sheet) ? null : input.Sheet,
     };
 
     /// <summary>"auto", "comma", "semicolon", "tab", "pipe" or a single character.</summary>

@@ -46,18 +46,18 @@ internal sealed class ReplaceStep : IRowStep
     {
         if (_columns is null)
         {
-            for (int i = 0; i < row.Count; ++i) One(row, i);
+            for (int i = 0; i < row.Count; ++i) ReplaceInField(row, i);
         }
         else
         {
             // Listed indexes past the end of a short row are ignored rather than thrown on.
             foreach (int i in _columns)
-                if (i < row.Count) One(row, i);
+                if (i < row.Count) ReplaceInField(row, i);
         }
         return true;
     }
 
-    private void One(RowBuffer row, int i)
+    private void ReplaceInField(RowBuffer row, int i)
     {
         System.ReadOnlySpan<byte> f = row.Field(i);
         // Empty fields are left as they are, so a pattern that matches empty text never writes
@@ -76,27 +76,24 @@ internal sealed class ReplaceStep : IRowStep
             while (first >= 0)
             {
                 System.ReadOnlySpan<byte> before = rest.Slice(0, first);
-                for (int k = 0; k < before.Length; k++) { byte t = before[k]; grown.Add(t); }
+                for (int k = 0; k < before.Length; k++) grown.Add(before[k]);
                 foreach (byte t in _with) grown.Add(t);
                 // Searching resumes after the replaced text, so a replacement that contains the
                 // find text is never rescanned.
                 rest = rest.Slice(first + _find.Length);
                 first = rest.IndexOf(_find);
             }
-            {
-                System.ReadOnlySpan<byte> tail = rest;
-                for (int k = 0; k < tail.Length; k++) { byte t = tail[k]; grown.Add(t); }
-            }
+            for (int k = 0; k < rest.Length; k++) grown.Add(rest[k]);
             row.SetField(i, CollectionsMarshal.AsSpan(grown)); return;
         }
 
         // Ignore-case literal or regex: decode the field and work on text.
         if (_regex is null && !TextMatch.Contains(f, _find, _findS, true)) return;
-        string fs = Encoding.UTF8.GetString(f);
-        string r0 = _regex is not null ? _regex.Replace(fs, _withS) : ReplaceIgnoreCase(fs, _findS, _withS);
+        string text = Encoding.UTF8.GetString(f);
+        string replaced = _regex is not null ? _regex.Replace(text, _withS) : ReplaceIgnoreCase(text, _findS, _withS);
         // The field is written back only when the text changed, which avoids re-encoding fields
         // that matched nothing.
-        if (!ReferenceEquals(r0, fs) && r0 != fs) row.SetField(i, r0);
+        if (!ReferenceEquals(replaced, text) && replaced != text) row.SetField(i, replaced);
     }
 
     /// <summary>

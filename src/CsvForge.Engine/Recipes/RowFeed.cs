@@ -28,7 +28,7 @@ public sealed class RowFeed : IDisposable
     private int _index = -1;
     private long _finishedBytes;
     private long _lastReport;
-    private int[]? _s, _l;
+    private int[]? _scratchStarts, _scratchLengths;
 
     public long RowsRead { get; private set; }
     public long BytesTotal { get; }
@@ -115,9 +115,9 @@ public sealed class RowFeed : IDisposable
             int extra = Math.Max(0, row.Count - needed);
             if (extra == 0)
             {
-                // _s and _l are scratch arrays kept across rows so the remap does not allocate per
-                // row.
-                row.Remap(map, ref _s, ref _l);
+                // _scratchStarts and _scratchLengths are kept across rows so the remap does not
+                // allocate per row.
+                row.Remap(map, ref _scratchStarts, ref _scratchLengths);
             }
             else
             {
@@ -125,7 +125,7 @@ public sealed class RowFeed : IDisposable
                 // Lengths.
                 var tail = new (int s, int l)[extra];
                 for (int i = 0; i < extra; i++) tail[i] = (row.Starts[needed + i], row.Lengths[needed + i]);
-                row.Remap(map, ref _s, ref _l);
+                row.Remap(map, ref _scratchStarts, ref _scratchLengths);
                 foreach (var (s, l) in tail) row.AddFieldRef(s, l);
             }
             // After a remap the row is as wide as the mapping, not the source header.
