@@ -2,7 +2,7 @@ namespace CsvForge.Engine;
 
 
 /// <summary>A small open-addressing hash table: a 16-byte key (two ulongs from the
-/// 128-bit hash) maps to one long slot. Open addressing in two flat arrays keeps the
+/// 128-bit hash) maps to one long slot. Open addressing in flat arrays keeps the
 /// hot path fast. Keys here are already hashes: no further hashing,
 /// no comparisons beyond two ulong equalities.</summary>
 public sealed class KeyTable

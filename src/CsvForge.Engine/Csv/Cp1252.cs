@@ -24,10 +24,9 @@ internal static class Cp1252
         byte[][] map = new byte[256][];
         for (int b = 0; b < 256; b++)
         {
-            byte v = (byte)b;
             // Bytes that windows-1252 leaves undefined decode to whatever the code page provider
             // returns. This keeps the table complete for all 256 values.
-            map[b] = Encoding.UTF8.GetBytes(cp1252.GetString(new[] { v }));
+            map[b] = Encoding.UTF8.GetBytes(cp1252.GetString(new[] { (byte)b }));
         }
 
         return map;

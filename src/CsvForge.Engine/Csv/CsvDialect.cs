@@ -28,7 +28,7 @@ public sealed record CsvDialect
     public string Newline { get; init; } = "\r\n";
 
     /// <summary>One field may not be larger than this. Guards against a file that is missing a closing quote, which would otherwise pull the whole rest of it into one cell.</summary>
-    public int MaxFieldBytes { get; init; } = 64 * 1024 * 1024;
+    public int MaxFieldBytes { get; init; } = RowReader.DefaultFieldLimit;
 
     /// <summary>
     /// Comma, double quote, UTF-8 and a header row. Opening a file replaces any of these that are
@@ -68,3 +68,18 @@ public sealed record OpenOptions
 
     public static OpenOptions Auto { get; } = new();
 }
+
+/// <summary>
+///  <para>Text encoding of written output.</para>
+/// </summary>
+public enum OutputEncoding { Utf8, Utf8Bom, Windows1252, Utf16Le }
+
+/// <summary>
+///  <para>Text encoding of the source data.</para>
+/// </summary>
+public enum SourceEncoding { Utf8, Utf16Le, Utf16Be, Windows1252 }
+
+/// <summary>
+///  <para>Layout of the source data.</para>
+/// </summary>
+public enum SourceKind { Delimited, FixedWidth, Excel }

@@ -114,8 +114,7 @@ public sealed class CsvSource : IDisposable
             b = nl < 0 ? n : b + nl + 1;
         }
 
-        ReadOnlySpan<byte> sample = buffer.AsSpan(b, n - b);
-        byte[] sampleArr = sample.ToArray();
+        byte[] sampleArr = buffer.AsSpan(b, n - b).ToArray();
         bool wholeFile = n == fileLen;
 
         byte delim = o.Delimiter ?? Sniffer.DetectDelimiter(sampleArr, sampleArr.Length, wholeFile);
@@ -161,7 +160,7 @@ public sealed class CsvSource : IDisposable
         {
             Header = Enumerable.Range(1, firstCells.Length).Select(i => "Column " + i).ToArray();
             // The first row was data: find where it starts so that it is read as data too.
-            DataStartOffset = RowStartBeforeFirstRow(ReadPath, d, dataStart, skip);
+            DataStartOffset = FirstRowStart(ReadPath, d, dataStart, skip);
         }
 
         Dialect = d;
@@ -218,7 +217,7 @@ public sealed class CsvSource : IDisposable
     }
 
     /// <summary>Where to read from for a dialect that has no header row: the start of the first data row.</summary>
-    private static long RowStartBeforeFirstRow(string path, CsvDialect d, long start, int skip)
+    private static long FirstRowStart(string path, CsvDialect d, long start, int skip)
     {
         using RowReader r = new(OpenRead(path), d, start, ownsStream: true);
         r.SkipLines(skip);

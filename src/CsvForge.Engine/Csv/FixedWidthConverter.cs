@@ -41,14 +41,14 @@ public static class FixedWidthConverter
         using var reader = FixedWidthIo.OpenText(path, encoding, out var fs, out var used);
         var total = fs.Length;
 
-        FileStream? inFileToClean = null;
+        FileStream? outFile = null;
         RowWriter? rows = null;
         var done = false;
         try
         {
-            inFileToClean = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None,
+            outFile = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None,
                 1 << 20);
-            rows = new RowWriter(inFileToClean,
+            rows = new RowWriter(outFile,
                 new WriterOptions { Encoding = OutputEncoding.Utf8, Newline = "\r\n" }, ownsStream: true);
 
             // The output is always the tool's normal CSV: one header row of column
@@ -57,13 +57,13 @@ public static class FixedWidthConverter
 
             var buf = new RowBuffer();
             var sw = Stopwatch.StartNew();
-            // Starting at -1000 makes the first row after the first 150 ms send a report at once.
+            // Starting at -1000 makes the first row send a report at once.
             var lastReport = -1000L;
             long written = 0, lineNo = 0;
             var toSkip = Math.Max(0, skipLines);
             // Blank lines and skipLines are consumed before this header row, matching how Detect
             // picked the header line.
-            var keepHeaderRow = spec.HasHeaderLine;   // the first data-region line is a header row: drop it
+            var skipHeaderRow = spec.HasHeaderLine;   // the first data-region line is a header row: drop it
 
             string? line;
             while ((line = reader.ReadLine()) is not null)
@@ -75,7 +75,7 @@ public static class FixedWidthConverter
                 if (toSkip > 0) { toSkip--; continue; }
                 if (string.IsNullOrWhiteSpace(line))
                     continue;
-                if (keepHeaderRow) { keepHeaderRow = false; continue; }
+                if (skipHeaderRow) { skipHeaderRow = false; continue; }
 
                 buf.Clear();
                 foreach (var col in cols)
@@ -128,8 +128,8 @@ public static class FixedWidthConverter
                 // On failure or cancellation the partial output is closed and deleted; errors
                 // during cleanup are swallowed so the original exception propagates.
                 try { rows?.Dispose(); } catch { }
-                try { inFileToClean?.Dispose(); } catch { }
-                if (inFileToClean is not null)
+                try { outFile?.Dispose(); } catch { }
+                if (outFile is not null)
                 {
                     try { File.Delete(destPath); } catch { }
                 }

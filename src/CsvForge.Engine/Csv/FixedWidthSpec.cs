@@ -206,13 +206,13 @@ public sealed class FixedWidthSpec
     {
         // Read a bounded number of leading lines, never the whole file.
         var lines = new List<string>();
-        using (var stream = FixedWidthIo.OpenText(path, null, out _, out _))
+        using (var reader = FixedWidthIo.OpenText(path, null, out _, out _))
         {
             // Skipped and blank lines do not count towards MaxAnalyseLines, but every line read to
             // skip them is still read from the file.
             var skip = Math.Max(0, skipLines);
             string? line;
-            while (lines.Count < MaxAnalyseLines && (line = stream.ReadLine()) is not null)
+            while (lines.Count < MaxAnalyseLines && (line = reader.ReadLine()) is not null)
             {
                 if (skip > 0) { skip--; continue; }
                 if (string.IsNullOrWhiteSpace(line))

@@ -22,7 +22,7 @@ public sealed class RowIndex
     private int _count;
     private long[] _offsets = new long[1024];
     private readonly object _gate = new();
-    private readonly List<long> _raggedLines = new();
+    private readonly List<long> _firstRaggedRows = new();
 
     public RowIndex(CsvSource source)
     {
@@ -43,7 +43,7 @@ public sealed class RowIndex
         get
         {
             lock (_gate)
-                return _raggedLines.ToArray();
+                return _firstRaggedRows.ToArray();
         }
     }
 
@@ -91,10 +91,10 @@ public sealed class RowIndex
                 if (fields != headerFields)
                 {
                     RaggedRows++;
-                    if (_raggedLines.Count < 20)
+                    if (_firstRaggedRows.Count < 20)
                     {
                         lock (_gate)
-                            _raggedLines.Add(rows);
+                            _firstRaggedRows.Add(rows);
                     }
                 }
             }

@@ -24,7 +24,7 @@ public sealed class RowReader : IDisposable
     private bool _eof;
     private readonly byte _delim;
     private readonly byte _quote;
-    private readonly bool _latin1;
+    private readonly bool _windows1252;
     private readonly bool _loneCr;
     private readonly int _maxField;
     private readonly SearchValues<byte> _stops;
@@ -49,7 +49,7 @@ public sealed class RowReader : IDisposable
         // ambiguous.
         if (_delim == _quote || _delim == (byte)'\n' || _delim == (byte)'\r')
             throw new ArgumentException("The delimiter must differ from the quote and the line ending.");
-        _latin1 = dialect.Encoding == SourceEncoding.Windows1252;
+        _windows1252 = dialect.Encoding == SourceEncoding.Windows1252;
         _loneCr = dialect.LoneCrIsNewline;
         _maxField = dialect.MaxFieldBytes;
         _stops = SearchValues.Create([_delim, (byte)'\n', (byte)'\r']);
@@ -431,7 +431,7 @@ public sealed class RowReader : IDisposable
             return;
         // Windows-1252 bytes at or above 128 are re-encoded as UTF-8 through a table, so RowBuffer
         // always holds UTF-8; pure ASCII runs are copied directly.
-        if (_latin1 && s.IndexOfAnyExceptInRange((byte)0, (byte)127) >= 0)
+        if (_windows1252 && s.IndexOfAnyExceptInRange((byte)0, (byte)127) >= 0)
         {
             foreach (byte b in s)
             {

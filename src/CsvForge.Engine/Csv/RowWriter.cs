@@ -10,9 +10,9 @@ public sealed class RowWriter : IDisposable
 {
     private readonly Stream _out;
     private readonly bool _ownsStream;
-    private readonly WriterOptions _o;
+    private readonly WriterOptions _options;
     private byte[] _buf = new byte[1 << 20];
-    private int _n;
+    private int _len;
     private readonly byte[] _nl;
     private readonly SearchValues<byte> _special;
     private readonly Encoding? _target; // null = UTF-8, no conversion needed
@@ -32,7 +32,7 @@ public sealed class RowWriter : IDisposable
     /// <summary>
     ///  Gets a best-effort estimate of the total output size (bytes written so far plus buffered bytes).
     /// </summary>
-    public long ApproxBytes => BytesWritten + _n;
+    public long ApproxBytes => BytesWritten + _len;
     
     /// <summary>
     ///  Suppresses writing the byte order mark.
@@ -54,7 +54,7 @@ public sealed class RowWriter : IDisposable
     {
         _out    = output;
         _ownsStream = ownsStream;
-        _o      = options;
+        _options = options;
         _nl     = Encoding.UTF8.GetBytes(options.Newline);
         _special = SearchValues.Create(stackalloc byte[] { options.Delimiter, options.Quote, (byte)'\n', (byte)'\r' });
 
@@ -83,7 +83,7 @@ public sealed class RowWriter : IDisposable
 
         _bomDone = true;
         
-        switch (_o.Encoding)
+        switch (_options.Encoding)
         {
             case OutputEncoding.Utf8Bom:
                 _out.Write([0xEF, 0xBB, 0xBF]);
@@ -108,8 +108,8 @@ public sealed class RowWriter : IDisposable
         {
             Ensure(8);
             // A single EMPTY field is written as "" (quoted) so that it can be distinguished from a zero-field record.
-            _buf[_n++] = _o.Quote;
-            _buf[_n++] = _o.Quote;
+            _buf[_len++] = _options.Quote;
+            _buf[_len++] = _options.Quote;
         }
         else
         {
@@ -118,7 +118,7 @@ public sealed class RowWriter : IDisposable
                 if (i > 0)
                 {
                     Ensure(1);
-                    _buf[_n++] = _o.Delimiter;
+                    _buf[_len++] = _options.Delimiter;
                 }
 
                 WriteField(row.Data.AsSpan(row.Starts[i], row.Lengths[i]));
@@ -132,12 +132,12 @@ public sealed class RowWriter : IDisposable
     /// </summary>
     public void WriteRow(IReadOnlyList<string> fields)
     {
-        // Buffer row into the buffer eventually 1 MiB, then flush it to the output stream.
+        // A single empty field is written as "" here too, so it reads back as one field.
         if (fields.Count == 1 && fields[0].Length == 0)
         {
             Ensure(8);
-            _buf[_n++] = _o.Quote;
-            _buf[_n++] = _o.Quote;
+            _buf[_len++] = _options.Quote;
+            _buf[_len++] = _options.Quote;
         }
         else
         {
@@ -146,7 +146,7 @@ public sealed class RowWriter : IDisposable
                 if (i > 0)
                 {
                     Ensure(1);
-                    _buf[_n++] = _o.Delimiter;
+                    _buf[_len++] = _options.Delimiter;
                 }
 
                 // This overload turns each string into UTF-8 first, so both overloads feed the
@@ -161,13 +161,13 @@ public sealed class RowWriter : IDisposable
     private void EndRow()
     {
         Ensure(_nl.Length);
-        _nl.CopyTo(_buf, _n);
-        _n += _nl.Length;
+        _nl.CopyTo(_buf, _len);
+        _len += _nl.Length;
         RowsWritten++;
 
         // Flushing once the buffer is within 64 KiB of full keeps the 1 MiB buffer from growing on
         // ordinary rows; only a row larger than the remaining space makes Ensure resize it.
-        if (_n >= _buf.Length - 64 * 1024)
+        if (_len >= _buf.Length - 64 * 1024)
         {
             FlushBuffer();
         }
@@ -185,39 +185,39 @@ public sealed class RowWriter : IDisposable
         if (f.IndexOfAny(_special) < 0)              // fast path: plain field
         {
             Ensure(f.Length);
-            f.CopyTo(_buf.AsSpan(_n));
-            _n += f.Length;
+            f.CopyTo(_buf.AsSpan(_len));
+            _len += f.Length;
             return;
         }
 
         // Worst case every byte is a quote and gets doubled, plus the opening and closing quote: a
         // 10-byte field needs at most 22 bytes.
         Ensure((f.Length * 2) + 2);
-        _buf[_n++] = _o.Quote;
+        _buf[_len++] = _options.Quote;
         foreach (byte b in f)
         {
-            if (b == _o.Quote)
+            if (b == _options.Quote)
             {
-                _buf[_n++] = _o.Quote;    // double it
+                _buf[_len++] = _options.Quote;    // double it
             }
 
-            _buf[_n++] = b;
+            _buf[_len++] = b;
         }
-        _buf[_n++] = _o.Quote;
+        _buf[_len++] = _options.Quote;
     }
 
     private void Ensure(int extra)
     {
-        if (_n + extra <= _buf.Length)
+        if (_len + extra <= _buf.Length)
         {
             return;
         }
-        Array.Resize(ref _buf, Math.Max(_buf.Length * 2, _n + extra));
+        Array.Resize(ref _buf, Math.Max(_buf.Length * 2, _len + extra));
     }
 
     private void FlushBuffer()
     {
-        if (_n == 0)
+        if (_len == 0)
         {
             return;
         }
@@ -227,23 +227,19 @@ public sealed class RowWriter : IDisposable
         WriteBom();
 
         // If it's a UTF-8 encoding, we can write the buffer directly to the output stream because intermediate strings are not needed.
-
-        // NOT UTF-8, so we need to convert the buffer to the target encoding (e.g. UTF-16LE) or handle Windows-1252 characters.
-
-        // We will convert the buffer to a string in UTF-8 encoding, then re-encode it to the target encoding (e.g. UTF-16LE) or handle Windows-1252 characters.
         if (_target is null)
         {
             // Unchanged UTF-8
-            _out.Write(_buf, 0, _n);
-            BytesWritten += _n;
+            _out.Write(_buf, 0, _len);
+            BytesWritten += _len;
         }
         else
         {
             // Conversion works on the whole buffer at once; a flush always falls after a complete
             // row, so no UTF-8 sequence is split across chunks.
-            string chunk = Encoding.UTF8.GetString(_buf, 0, _n);
+            string chunk = Encoding.UTF8.GetString(_buf, 0, _len);
 
-            if (_o.Encoding == OutputEncoding.Windows1252)
+            if (_options.Encoding == OutputEncoding.Windows1252)
             {
                 // Counting happens before encoding because the encoder silently replaces each
                 // unmappable character with "?".
@@ -255,7 +251,7 @@ public sealed class RowWriter : IDisposable
         }
 
         // Reset buffer position
-        _n = 0;
+        _len = 0;
     }
 
     private static long CountUnmappable(string text)

@@ -175,7 +175,7 @@ public static class Sniffer
     ///  Looks for a line feed in the byte array. Used to determine whether the dialect treats a lone CR as a newline.
     /// </summary>
     public static bool HasLf(byte[] sample, int length)
-        => ((ReadOnlySpan<byte>)sample.AsSpan(0, length)).Contains((byte)0x0A);
+        => sample.AsSpan(0, length).Contains((byte)0x0A);
 
     /// <summary>
     ///  <para>Counts CRLF against lone CR and lone LF.</para>
