@@ -582,14 +582,14 @@ public sealed class ExternalSorter : IDisposable
     /// <summary>K-way merge over the sorted runs.</summary>
     private sealed class MergeState
     {
-        private readonly ExternalSorter _s;
+        private readonly ExternalSorter _sorter;
         private readonly Run[] _runs;
         private readonly PriorityQueue<int, int> _heap;
         private int _last = -1;
 
         public MergeState(ExternalSorter s)
         {
-            _s = s;
+            _sorter = s;
             // About half the chunk budget is shared among the run buffers, with 64 KB to 4 MB for
             // each run.
             int cap = (int)Math.Clamp(s._chunkBytes / 2 / Math.Max(1, s._runFiles.Count), 64 << 10, 4 << 20);
@@ -610,19 +610,19 @@ public sealed class ExternalSorter : IDisposable
 
         private void SetKeyNumbers(Run r)
         {
-            for (int k = 0; k < _s._keys.Length; k++)
+            for (int k = 0; k < _sorter._keys.Length; k++)
             {
-                r.Nums[k] = _s.KeyNumber(k, r.Row.Field(_s._keys[k].Column));
+                r.Nums[k] = _sorter.KeyNumber(k, r.Row.Field(_sorter._keys[k].Column));
             }
         }
 
         private int CompareRuns(int a, int b)
         {
             Run x = _runs[a], y = _runs[b];
-            for (int k = 0; k < _s._keys.Length; k++)
+            for (int k = 0; k < _sorter._keys.Length; k++)
             {
-                int col = _s._keys[k].Column;
-                int c = CompareKey(_s._keys[k], x.Row.Field(col), x.Nums[k], y.Row.Field(col), y.Nums[k]);
+                int col = _sorter._keys[k].Column;
+                int c = CompareKey(_sorter._keys[k], x.Row.Field(col), x.Nums[k], y.Row.Field(col), y.Nums[k]);
                 if (c != 0)
                 {
                     return c;

@@ -19,7 +19,7 @@ internal sealed class RemapStep : IRowStep
 /// <summary>Keeps only the rows that match the compiled "filter" test.</summary>
 internal sealed class FilterStep : IRowStep
 {
-    private readonly Predicate _p;
-    public FilterStep(Predicate predicate) => _p = predicate;
-    public bool Apply(RowBuffer row) => _p.Matches(row);
+    private readonly Predicate _predicate;
+    public FilterStep(Predicate predicate) => _predicate = predicate;
+    public bool Apply(RowBuffer row) => _predicate.Matches(row);
 }
