@@ -148,14 +148,14 @@ internal sealed class FilterDialog : System.Windows.Forms.Form
         var conds = new List<CsvForge.Engine.Recipes.RecipeCondition>();
         foreach (var row in _rows)
         {
-            string is_ = Ops[row.Op.SelectedIndex].Op;
+            string op = Ops[row.Op.SelectedIndex].Op;
             string? column = row.Column.SelectedItem as string;
             // Rows with no column chosen are left out, not reported as errors.
             if (column == null) continue;
             string value = row.Value.Text;
             // An empty value is refused only for number or date comparisons; for text an empty
             // value is kept and compared as given.
-            if (is_ != "isEmpty" && is_ != "isNotEmpty" && value.Length == 0 && row.Type.SelectedIndex != 0)
+            if (op != "isEmpty" && op != "isNotEmpty" && value.Length == 0 && row.Type.SelectedIndex != 0)
             {
                 System.Windows.Forms.MessageBox.Show(this, "Type the value to compare with.", Text,
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
@@ -164,7 +164,7 @@ internal sealed class FilterDialog : System.Windows.Forms.Form
             conds.Add(new CsvForge.Engine.Recipes.RecipeCondition
             {
                 Column = column,
-                Is = is_,
+                Is = op,
                 Value = value,
                 Type = row.Type.SelectedIndex switch { 1 => "number", 2 => "date", _ => "text" }
             });
@@ -401,7 +401,7 @@ internal sealed class OpenOptionsDialog : System.Windows.Forms.Form
     /// </summary>
     private void OnClosingStoreOptions(object? sender, System.Windows.Forms.FormClosingEventArgs e)
     {
-        var options = new CsvForge.Engine.Csv.OpenOptions
+        Options = new CsvForge.Engine.Csv.OpenOptions
         {
             Delimiter = _delim.SelectedIndex switch
             {
@@ -427,7 +427,6 @@ internal sealed class OpenOptionsDialog : System.Windows.Forms.Form
                 ? _sheetNames[_sheet.SelectedIndex]
                 : null
         };
-        Options = options;
     }
 }
 

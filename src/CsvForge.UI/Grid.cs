@@ -293,7 +293,7 @@ internal sealed class VirtualGrid : Control
         _wholeRow = col == -2;
         // A gutter click still sets column 0, so arrow keys afterwards start from the first
         // column.
-        _selCol = col >= 0 ? col : 0; // gutter click: whole row (1.2.0)
+        _selCol = col >= 0 ? col : 0; // gutter click: whole row
         SelectionChanged?.Invoke(this, EventArgs.Empty);
         Invalidate();
     }
@@ -331,7 +331,7 @@ internal sealed class VirtualGrid : Control
         }
         // The upper bound keeps the last page full. With 1000 rows and 20 visible, _top stops at
         // 980.
-        _top = Math.Clamp((long)_top - steps, 0, Math.Max(0L, RowCount - VisibleRows));
+        _top = Math.Clamp(_top - steps, 0, Math.Max(0L, RowCount - VisibleRows));
         UpdateScrollBars(); Invalidate();
     }
 

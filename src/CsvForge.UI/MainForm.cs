@@ -95,7 +95,7 @@ internal sealed class MainForm : Form
         };
         KeyDown += (_, e) =>
         {
-            if (e.KeyCode == Keys.Escape && _bgBusy)
+            if (e.KeyCode == Keys.Escape && BackgroundBusy)
             {
                 _bg.Cancel();
                 SetStatus("Stopped.");
@@ -163,7 +163,7 @@ internal sealed class MainForm : Form
     /// Esc has something to stop only while a filter scan or a find is running. Jobs have their own
     /// cancel in the progress window.
     /// </summary>
-    private bool _bgBusy => _filterScanning != 0 || _findRunning;
+    private bool BackgroundBusy => _filterScanning != 0 || _findRunning;
 
     // --- menu ----------------------------------------------------------------
 
@@ -1173,13 +1173,13 @@ internal sealed class MainForm : Form
     private void ShowSchedulerCommand()
     {
         // Before the recipe is saved, a placeholder path is shown for the user to replace.
-        string spec = _recipePath ?? @"C:\path\to\recipe.json";
+        string recipePath = _recipePath ?? @"C:\path\to\recipe.json";
         string cli = Path.Combine(AppContext.BaseDirectory, "cli", "csvforge.exe");
         string text =
             "Run this recipe every day at 6:00 on a file, with Windows Task Scheduler. " +
             "Copy the line below into a Command Prompt or PowerShell window, after replacing the file name:\r\n\r\n" +
-            $"schtasks /Create /TN \"CsvForge - {Path.GetFileNameWithoutExtension(spec).Replace(".cfrecipe", "")}\" " +
-            $"/SC DAILY /ST 06:00 /TR \"\\\"{cli}\\\" run \\\"{spec}\\\" \\\"C:\\path\\to\\todays-file.csv\\\" --quiet\"\r\n\r\n" +
+            $"schtasks /Create /TN \"CsvForge - {Path.GetFileNameWithoutExtension(recipePath).Replace(".cfrecipe", "")}\" " +
+            $"/SC DAILY /ST 06:00 /TR \"\\\"{cli}\\\" run \\\"{recipePath}\\\" \\\"C:\\path\\to\\todays-file.csv\\\" --quiet\"\r\n\r\n" +
             "The result is a new file next to the input file. Every run is added to the run log:\r\n" +
             Paths.RunLogFile +
             "\r\n\r\nExit codes: 0 = done, 1 = done with warnings, 2 = failed, 3 = needs a license or the trial, " +

@@ -41,7 +41,7 @@ internal static class Program
         try
         {
             Paths.EnsureAll();
-            // Each log file rolls daily and at 1 GiB, and only 14 files are kept.
+            // Each log file rolls daily and stops growing at 1 GiB, and only 14 files are kept.
             Log.Logger = AutoTicketLogging.AddAutoTicket(
                 new LoggerConfiguration()
                     .MinimumLevel.Information()

@@ -16,7 +16,7 @@ internal sealed record JobOutcome(string Summary, IReadOnlyList<string> Files, I
 /// <summary>Shows a finished job and lets the user open the result in the data grid.</summary>
 internal sealed class ResultForm : Form
 {
-    public ResultForm(string title, JobOutcome o, Action<string>? openInGrid)
+    public ResultForm(string title, JobOutcome outcome, Action<string>? openInGrid)
     {
         Text = title;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -31,15 +31,15 @@ internal sealed class ResultForm : Form
         var flow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, Dock = DockStyle.Fill, WrapContents = false };
         flow.Controls.Add(new Label
         {
-            Text = o.Summary, AutoSize = true, MaximumSize = new Size(560, 0),
+            Text = outcome.Summary, AutoSize = true, MaximumSize = new Size(560, 0),
             Font = new Font(Font, FontStyle.Bold),
             Padding = new Padding(0, 0, 0, 8)
         });
-        if (o.Warnings.Count > 0)
+        if (outcome.Warnings.Count > 0)
         {
             flow.Controls.Add(new Label
             {
-                Text = "Please note:\r\n" + string.Join("\r\n", o.Warnings.Select(w => "- " + w)),
+                Text = "Please note:\r\n" + string.Join("\r\n", outcome.Warnings.Select(w => "- " + w)),
                 AutoSize = true, MaximumSize = new Size(560, 0),
                 Padding = new Padding(0, 0, 0, 8)
             });
@@ -47,17 +47,17 @@ internal sealed class ResultForm : Form
         // Each file takes about 17 pixels of height plus 10 for the border, held between 40 and
         // 170 so that one file still gets a usable box and a long list scrolls instead of growing
         // the dialog; 3 files give 61.
-        var list = new ListBox { Width = 560, Height = Math.Clamp(o.Files.Count * 17 + 10, 40, 170), HorizontalScrollbar = true, IntegralHeight = false };
-        foreach (var f in o.Files)
+        var list = new ListBox { Width = 560, Height = Math.Clamp(outcome.Files.Count * 17 + 10, 40, 170), HorizontalScrollbar = true, IntegralHeight = false };
+        foreach (var f in outcome.Files)
         {
             list.Items.Add(f);
         }
 
         // The list is only added when there are files, and the first is preselected so both
         // buttons act at once without a click in the list.
-        if (o.Files.Count > 0)
+        if (outcome.Files.Count > 0)
         {
-            flow.Controls.Add(new Label { Text = o.Files.Count == 1 ? "New file:" : $"{o.Files.Count} new files:", AutoSize = true });
+            flow.Controls.Add(new Label { Text = outcome.Files.Count == 1 ? "New file:" : $"{outcome.Files.Count} new files:", AutoSize = true });
             flow.Controls.Add(list);
             list.SelectedIndex = 0;
         }
@@ -67,12 +67,12 @@ internal sealed class ResultForm : Form
             FlowDirection = FlowDirection.LeftToRight,
             Padding = new Padding(0, 10, 0, 0)
         };
-        var show = new Button { Text = "Show in folder", AutoSize = true, MinimumSize = new Size(100, 28), Enabled = o.Files.Count > 0 };
+        var show = new Button { Text = "Show in folder", AutoSize = true, MinimumSize = new Size(100, 28), Enabled = outcome.Files.Count > 0 };
         // The "/select," form makes Explorer open the containing folder with the file highlighted;
         // the quotes keep paths with spaces as one argument.
         show.Click += (_, _) => { if (list.SelectedItem is string f) { System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + f + "\""); } };
         buttons.Controls.Add(show);
-        if (openInGrid is not null && o.Files.Count > 0)
+        if (openInGrid is not null && outcome.Files.Count > 0)
         {
             var open = new Button { Text = "Open it in CsvForge", AutoSize = true, MinimumSize = new Size(100, 28) };
             open.Click += (_, _) =>

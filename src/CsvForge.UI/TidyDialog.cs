@@ -11,7 +11,7 @@ internal sealed class TidyDialog : OpDialog
     /// </summary>
     private readonly ColumnTypeInfo[] _cols;
     private readonly ListView _list = new() { View = View.Details, CheckBoxes = true, FullRowSelect = true, HideSelection = false, Height = 270, Width = 700 };
-    private readonly ComboBox _guessed = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 330 };
+    private readonly ComboBox _unclearDates = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 330 };
 
     public TidyDialog(ColumnTypeInfo[] cols, string folder) : base("Column types and tidy-up", "Save tidied copy", folder, "{input}_tidy", true, true)
     {
@@ -33,7 +33,7 @@ internal sealed class TidyDialog : OpDialog
             {
                 // With misfits present, the first example's row number is shown; an empty list
                 // would show 0.
-                notes.Add($"{column.Misfits:N0} odd value(s), e.g. row {column.MisfitExamples.FirstOrDefault().Item1:N0}");
+                notes.Add($"{column.Misfits:N0} odd value(s), e.g. row {column.MisfitExamples.FirstOrDefault().Row:N0}");
             }
             if (column.Kind is ColumnKind.Date or ColumnKind.DateTime)
             {
@@ -71,11 +71,11 @@ internal sealed class TidyDialog : OpDialog
             row.SubItems.Add(string.Join("; ", notes));
             _list.Items.Add(row);
         }
-        _guessed.Items.AddRange(["When unsure, read dates month first (03/04/2024 = March 4)", "When unsure, read dates day first (03/04/2024 = 3 April)"]);
-        _guessed.SelectedIndex = 0;
+        _unclearDates.Items.AddRange(["When unsure, read dates month first (03/04/2024 = March 4)", "When unsure, read dates day first (03/04/2024 = 3 April)"]);
+        _unclearDates.SelectedIndex = 0;
         AddNote("CsvForge looked at the first 100,000 rows. Ticked columns will be tidied in a new copy: dates become yyyy-MM-dd, numbers lose currency signs, spaces and thousands separators (\"$1,200.50\" becomes 1200.50). Values that cannot be read are left as they are and listed after the run.");
         Body.Controls.Add(_list);
-        AddRow("Unclear dates", _guessed);
+        AddRow("Unclear dates", _unclearDates);
     }
 
     protected override Recipe BuildRecipe()
@@ -89,7 +89,7 @@ internal sealed class TidyDialog : OpDialog
         Recipe recipe = new();
         // One fixDates step per date order. Columns with a sure order use their own, and unclear
         // or mixed ones use the "Unclear dates" choice.
-        foreach (IGrouping<string, ColumnTypeInfo> group in picked.Where(c => c.Kind is ColumnKind.Date or ColumnKind.DateTime).GroupBy(c => !c.DateOrderGuessed && !c.DateOrderMixed ? c.DateOrder == Engine.DateOrder.Dmy ? "dmy" : "mdy" : _guessed.SelectedIndex == 1 ? "dmy" : "mdy"))
+        foreach (IGrouping<string, ColumnTypeInfo> group in picked.Where(c => c.Kind is ColumnKind.Date or ColumnKind.DateTime).GroupBy(c => !c.DateOrderGuessed && !c.DateOrderMixed ? c.DateOrder == Engine.DateOrder.Dmy ? "dmy" : "mdy" : _unclearDates.SelectedIndex == 1 ? "dmy" : "mdy"))
         {
             recipe.Steps.Add(new RecipeStep
             {
@@ -141,7 +141,7 @@ internal sealed class CheckDialog : OpDialog
             ColRow row = new() { Name = header[index], Index = index };
             row.Kind.Items.AddRange(["Anything", "Whole number", "Number", "Date", "Yes/No", "E-mail address"]);
             // Without a guess every column starts as "Anything". Kinds with no matching entry,
-            // such as e-mail, also start there.
+            // empty and text, also start there.
             row.Kind.SelectedIndex = (guess != null ? guess[index].Kind : (ColumnKind?)null) switch
             {
                 ColumnKind.Integer => 1,
